@@ -628,7 +628,7 @@ namespace VideoConnect.App.Dialogs
                 // If the password cannot be decrypted, no login is tried, and the wrong-password
                 // status text is shown.
                 _log.Error("Поиск камер " + location + ": пароль не расшифровывается (настройки с другого ПК или пользователя), вход не выполняется", ex);
-                ShowInfo(TileStatusText.For(TileStatus.WrongPassword), "Поиск камер", MessageBoxIcon.Warning);
+                ShowInfo(TileStatusText.For(TileStatus.WrongCredentials), "Поиск камер", MessageBoxIcon.Warning);
                 return;
             }
 

@@ -656,7 +656,7 @@ namespace VideoConnect.App.Views
                 RetireShow(previous, _switcher.StopAsync());
                 for (int i = 0; i < _grid.TileCount; i++)
                 {
-                    _grid.SetStatus(i, TileStatus.Error);
+                    _grid.SetStatus(i, TileStatus.NoConnection);
                 }
 
                 return;

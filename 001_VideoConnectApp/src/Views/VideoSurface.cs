@@ -47,7 +47,7 @@ namespace VideoConnect.App.Views
             base.OnPaint(e);
 
             // While the feed is active nothing is drawn over the black background.
-            if (_status == TileStatus.Active)
+            if (_status == TileStatus.Playing)
             {
                 return;
             }

@@ -518,7 +518,7 @@ namespace VideoConnect.Core.Export
             {
                 // A null result from the client counts as a failed login, not as a crash.
                 result = await ResumeAsync(run.Client.LoginAsync(endpoint, job.Token)).ConfigureAwait(false) ??
-                    new DeviceResult { Error = DeviceErrorKind.Other };
+                    new DeviceResult { Error = DeviceErrorKind.Unknown };
             }
             catch (OperationCanceledException) when (IsCancelled(job))
             {
@@ -528,7 +528,7 @@ namespace VideoConnect.Core.Export
             catch (Exception ex)
             {
                 _log.Error(Prefix(job) + "вход на " + job.Address + ": исключение клиента", ex);
-                result = new DeviceResult { Error = DeviceErrorKind.Other };
+                result = new DeviceResult { Error = DeviceErrorKind.Unknown };
             }
             run.LoggedIn = result.Success;
             if (result.Success)

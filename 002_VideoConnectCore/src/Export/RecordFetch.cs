@@ -119,7 +119,7 @@ namespace VideoConnect.Core.Export
             Stopwatch watch = Stopwatch.StartNew();
             DownloadOpenResult open;
             // Cancellation is rethrown only when the caller has cancelled. Any other exception,
-            // including a cancellation from elsewhere, becomes an Other error and then a Rejected
+            // including a cancellation from elsewhere, becomes an Unknown error and then a Rejected
             // failure.
             try
             {
@@ -128,7 +128,7 @@ namespace VideoConnect.Core.Export
                 if (result is null)
                 {
                     result = new DownloadOpenResult();
-                    result.Error = DeviceErrorKind.Other;
+                    result.Error = DeviceErrorKind.Unknown;
                 }
                 open = result;
             }
@@ -140,7 +140,7 @@ namespace VideoConnect.Core.Export
             catch (Exception ex)
             {
                 _log.Error(startLabel + "исключение клиента", ex);
-                open = new DownloadOpenResult { Error = DeviceErrorKind.Other };
+                open = new DownloadOpenResult { Error = DeviceErrorKind.Unknown };
             }
             if (open.Success)
             {

@@ -700,8 +700,8 @@ namespace VideoConnect.Core.Viewing
             try
             {
                 result = await device.Client.LoginAsync(endpoint, session.Token).ConfigureAwait(false);
-                // A null result from the client counts as a failed login with error Other.
-                if (result == null) result = new DeviceResult { Error = DeviceErrorKind.Other };
+                // A null result from the client counts as a failed login with error Unknown.
+                if (result == null) result = new DeviceResult { Error = DeviceErrorKind.Unknown };
             }
             catch (OperationCanceledException) when (session.Token.IsCancellationRequested)
             {
@@ -710,7 +710,7 @@ namespace VideoConnect.Core.Viewing
             catch (Exception ex)
             {
                 _log.Error("Вход " + device.Address + ": исключение клиента", ex);
-                result = new DeviceResult { Error = DeviceErrorKind.Other };
+                result = new DeviceResult { Error = DeviceErrorKind.Unknown };
             }
             // Not reached on cancellation, so cancelled logins are not logged.
             string status = result.Success
@@ -950,7 +950,7 @@ namespace VideoConnect.Core.Viewing
             {
                 LiveOpenResult result = await device.Client.OpenLiveAsync(channel, kind, hwnd, token).ConfigureAwait(false);
                 // Accepts only a failure, or a success that carries a stream. A null result or a
-                // success without a stream becomes a retryable Other.
+                // success without a stream becomes a retryable Unknown.
                 if (result != null && (!result.Success || result.Stream != null))
                 {
                     return result;
@@ -967,7 +967,7 @@ namespace VideoConnect.Core.Viewing
                 _log.Error("Канал " + (channel + 1) + " " + device.Config.Host + ": исключение клиента", ex);
             }
             // Also returned on cancellation. The caller checks the token before using the result.
-            return new LiveOpenResult { Error = DeviceErrorKind.Other };
+            return new LiveOpenResult { Error = DeviceErrorKind.Unknown };
         }
 
         private async Task CloseSessionAsync(StoreSession session)

@@ -575,13 +575,13 @@ namespace VideoConnect.App.Views.Archive
 
             for (var index = 0; index < _tiles.Length; index++)
             {
-                _statuses[index] = TileStatus.Idle;
+                _statuses[index] = TileStatus.Connecting;
 
                 // Only tiles in use get a video status reset. Unused tiles keep theirs but are
                 // hidden by layout.
                 if (index < cameras.Count)
                 {
-                    _tiles[index].Video.Status = TileStatus.Idle;
+                    _tiles[index].Video.Status = TileStatus.Connecting;
                 }
 
                 UpdateCaption(index);

@@ -40,7 +40,7 @@ namespace VideoConnect.App.Views.Export
         /// </summary>
         private ExportJobState _finalDone;
         /// <summary>
-        /// True while a Connecting, Running or Assembling state is on screen. Queued updates and
+        /// True while a Connecting, Downloading or Building state is on screen. Queued updates and
         /// Dismiss are ignored then.
         /// </summary>
         private bool _showingActive;
@@ -154,7 +154,7 @@ namespace VideoConnect.App.Views.Export
             if (IsFinal(state.Stage) && state.Pending == 0)
             {
                 _showingActive = false;
-                // A Failed or Canceled last job clears the remembered Done, so ShowIdle won't
+                // A Failed or Cancelled last job clears the remembered Done, so ShowIdle won't
                 // bring back an older success.
                 _finalDone = state.Stage == ExportStage.Done ? state : null;
                 ShowIdle(state);
@@ -238,12 +238,12 @@ namespace VideoConnect.App.Views.Export
             switch (state.Stage)
             {
                 case ExportStage.Connecting: phase = "Подключение…"; break;
-                case ExportStage.Running:
+                case ExportStage.Downloading:
                     phase = "Скачивание " + state.Percent.ToString(System.Globalization.CultureInfo.InvariantCulture)
                             + " %" + RemainingText(state.Remaining);
                     break;
-                case ExportStage.Assembling: phase = "Сборка файла…"; break;
-                case ExportStage.Canceled: phase = "Отменено"; break;
+                case ExportStage.Building: phase = "Сборка файла…"; break;
+                case ExportStage.Cancelled: phase = "Отменено"; break;
                 // Covers Queued and any stage not listed.
                 default: phase = "В очереди…"; break;
             }
@@ -267,12 +267,12 @@ namespace VideoConnect.App.Views.Export
         private static bool IsActive(ExportJobState state)
         {
             return state.Stage == ExportStage.Connecting
-                   || state.Stage == ExportStage.Running || state.Stage == ExportStage.Assembling;
+                   || state.Stage == ExportStage.Downloading || state.Stage == ExportStage.Building;
         }
 
         private static bool IsFinal(ExportStage stage)
         {
-            return stage == ExportStage.Done || stage == ExportStage.Failed || stage == ExportStage.Canceled;
+            return stage == ExportStage.Done || stage == ExportStage.Failed || stage == ExportStage.Cancelled;
         }
 
         private void SetText(string text, bool error)

@@ -84,7 +84,7 @@ namespace VideoConnect.App.Views.Export
             }
             var text = PeriodExportRules.BarText(tasks);
             _text.Text = text;
-            _text.ForeColor = bar.Status == PeriodTaskStatus.Failed ? ErrorTextColor : TextColor;
+            _text.ForeColor = bar.Status == PeriodTaskStatus.Stopped ? ErrorTextColor : TextColor;
             _toolTip.SetToolTip(_text, text);
             Visible = true;
         }

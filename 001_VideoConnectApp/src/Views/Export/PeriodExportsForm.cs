@@ -401,17 +401,17 @@ internal sealed class PeriodExportsForm : Form
     {
         var task = Selected();
         var status = task?.Status;
-        // Pausing counts as active; its button still reads "Пауза", because only Paused shows
+        // WaitingRetry counts as active; its button still reads "Пауза", because only Paused shows
         // "Продолжить".
-        var active = status is PeriodTaskStatus.Running or PeriodTaskStatus.Queued or PeriodTaskStatus.Paused or PeriodTaskStatus.Pausing;
+        var active = status is PeriodTaskStatus.Running or PeriodTaskStatus.Queued or PeriodTaskStatus.Paused or PeriodTaskStatus.WaitingRetry;
         _pause.Visible = active;
         _pause.Text = status == PeriodTaskStatus.Paused ? ResumeText : PauseText;
-        // повторить — отменённое задание
-        _retry.Visible = status == PeriodTaskStatus.Canceled;
+        // повторить — остановленное задание
+        _retry.Visible = status == PeriodTaskStatus.Stopped;
         _retryFailed.Visible = task is { FailedCount: > 0 };
         // отменить — любое выбранное задание
         _cancel.Visible = task != null;
-        _remove.Visible = status == PeriodTaskStatus.Finished;
+        _remove.Visible = status == PeriodTaskStatus.Done;
         _openFolder.Visible = task is { StoreFolder: not null };
     }
 

@@ -784,7 +784,7 @@ namespace VideoConnect.Core.Export.Period
             {
                 DeviceResult answer = await TaskResume.Resume(login.Client.LoginAsync(endpoint, run.Token)).ConfigureAwait(false);
                 // A null answer counts as a generic device error.
-                result = answer ?? new DeviceResult { Error = DeviceErrorKind.Other };
+                result = answer ?? new DeviceResult { Error = DeviceErrorKind.Unknown };
             }
             catch (OperationCanceledException) when (IsCancelled(run))
             {
@@ -795,7 +795,7 @@ namespace VideoConnect.Core.Export.Period
             {
                 _log.Error(Prefix(run) + "вход на " + login.Address + ": исключение клиента", ex);
                 // Client exceptions become a generic error and so lead to a retry, not a stop.
-                result = new DeviceResult { Error = DeviceErrorKind.Other };
+                result = new DeviceResult { Error = DeviceErrorKind.Unknown };
             }
 
             // Only a successful login is logged out later.
@@ -947,13 +947,13 @@ namespace VideoConnect.Core.Export.Period
             try
             {
                 DayRecordsResult answer = await TaskResume.Resume(login.Client.GetDayRecordsAsync(date, run.Token)).ConfigureAwait(false);
-                result = answer ?? new DayRecordsResult { Error = DeviceErrorKind.Other };
+                result = answer ?? new DayRecordsResult { Error = DeviceErrorKind.Unknown };
             }
             catch (OperationCanceledException) when (IsCancelled(run)) { throw; }
             catch (Exception ex)
             {
                 _log.Error(label + "исключение клиента", ex);
-                result = new DayRecordsResult { Error = DeviceErrorKind.Other };
+                result = new DayRecordsResult { Error = DeviceErrorKind.Unknown };
             }
             ThrowIfCancelled(run);
 

@@ -86,7 +86,7 @@ namespace VideoConnect.Core.Export.Period
         public PeriodItemState State { get; internal set; }
 
         /// <summary>
-        /// Процент загрузки — для клетки <see cref="PeriodItemState.Downloading"/>.
+        /// Процент загрузки — для клетки, которая скачивается сейчас (<see cref="PeriodItemState.Pending"/>).
         /// </summary>
         public int? Percent { get; internal set; }
 
