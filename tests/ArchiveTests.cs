@@ -1,12 +1,18 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using VideoConnect.App.Views;
+using VideoConnect.App.Views.Archive;
 using VideoConnect.Core.Archive;
 using VideoConnect.Core.Devices;
 using VideoConnect.Core.Model;
 using VideoConnect.Core.Security;
+using VideoConnect.Core.Storage;
 using VideoConnect.Core.Viewing;
 using Xunit;
 
@@ -32,7 +38,7 @@ namespace VideoConnect.Tests
             _store = new StoreConfig { Id = Guid.NewGuid(), Name = "Магазин", Devices = { device } };
             for (int channel = 0; channel < 6; channel++)
             {
-                _store.Cameras.Add(new CameraConfig { DeviceId = device.Id, Channel = channel, Enabled = true });
+                _store.Cameras.Add(new CameraConfig { DeviceId = device.Id, Channel = channel, Name = "Кам" + channel, Enabled = true });
             }
             _visible = StoreLayout.VisibleCameras(_store);
             // Unless a test says otherwise, every camera records all day.
@@ -103,6 +109,42 @@ namespace VideoConnect.Tests
             Assert.Equal(new[] { TileStatus.Connecting, TileStatus.Playing }, _sink.Of(_player.Generation, 0));
             Assert.Equal(TileStatus.Connecting, _sink.Of(_player.Generation, 1).First());
             Assert.Equal(TileStatus.NoRecord, _sink.Of(_player.Generation, 1).Last());
+        }
+
+        [Fact]
+        public void ArchiveView_PlaysTheChosenCamerasThroughItsPlayer()
+        {
+            using (var form = new Form())
+            {
+                var view = new ArchiveView(_device, new Secrets(), new StateStore(Path.GetTempPath(), new ListLog()), _clock, new ListLog());
+                form.Controls.Add(view);
+                // The form stays hidden, so the handle the tile sink posts through is made here.
+                _ = view.Handle;
+
+                Task open = view.OpenAsync(_store, new[] { _visible[0], _visible[2] }, At);
+                // The captions carry each tile's status text until it plays.
+                CameraTile[] tiles = Descendants(view).OfType<CameraTile>().ToArray();
+                Assert.Equal("Кам0 · " + TileStatusText.For(TileStatus.Connecting), tiles[0].Title);
+                PumpUntil(() => open.IsCompleted && tiles[0].Title == "Кам0" && tiles[1].Title == "Кам2"
+                    && view.GetExportContext().Cameras.All(camera => camera.Minutes != null));
+
+                Assert.Equal(At, view.GetExportContext().Moment);
+                Assert.True(view.CloseAsync().Wait(5000));
+                Assert.Equal("logout", _device.Calls.Last());
+            }
+        }
+
+        private static IEnumerable<Control> Descendants(Control control) =>
+            control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
+
+        /// <summary>Waits with the UI thread's queue pumped, so the view's posts run.</summary>
+        private static void PumpUntil(Func<bool> condition)
+        {
+            Wait.Until(() =>
+            {
+                Application.DoEvents();
+                return condition();
+            });
         }
 
         [Fact]

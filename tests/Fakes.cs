@@ -161,11 +161,13 @@ namespace VideoConnect.Tests
         public readonly ConcurrentQueue<TimeSpan> Asked = new ConcurrentQueue<TimeSpan>();
         /// <summary>True: waits hang until cancelled, so retries stay visible.</summary>
         public bool Hang;
+        /// <summary>Waits this long or longer hang until cancelled too, e.g. retry pauses but not polls.</summary>
+        public TimeSpan HangFrom = TimeSpan.MaxValue;
 
         public Task Delay(TimeSpan duration, CancellationToken ct)
         {
             Asked.Enqueue(duration);
-            return Hang ? Task.Delay(Timeout.Infinite, ct) : Task.Delay(1, ct);
+            return Hang || duration >= HangFrom ? Task.Delay(Timeout.Infinite, ct) : Task.Delay(1, ct);
         }
     }
 
@@ -192,6 +194,16 @@ namespace VideoConnect.Tests
                 if (DateTime.UtcNow > until) throw new TimeoutException("condition not met");
                 Thread.Sleep(10);
             }
+        }
+
+        /// <summary>Until, with the UI thread's queue pumped, so posts to its controls run.</summary>
+        public static void UntilPumped(Func<bool> condition)
+        {
+            Until(() =>
+            {
+                System.Windows.Forms.Application.DoEvents();
+                return condition();
+            });
         }
     }
 }

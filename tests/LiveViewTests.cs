@@ -29,7 +29,8 @@ namespace VideoConnect.Tests
         public LiveViewTests()
         {
             _form.Controls.Add(_grid);
-            _grid.CreateControl();
+            // The form stays hidden, so the grid's handle, which the sink posts through, is made here.
+            _ = _grid.Handle;
             _sink = new UiTileSink(_grid, () => _switcher.Generation, () => _switcher.ExpandedIndex);
             _sink.PlayingShown += () => _playingShown++;
             _switcher = new StoreSwitcher(_device, new DpapiSecretProtector(), new Recorder(_sent, _sink), _delay, new ListLog());
@@ -46,7 +47,7 @@ namespace VideoConnect.Tests
         public void StoreOpensWithOneTilePerCameraConnectingThenPlaying()
         {
             Open(3);
-            PumpUntil(() => Shown.All(s => s == TileStatus.Playing));
+            Wait.UntilPumped(() => Shown.All(s => s == TileStatus.Playing));
 
             Assert.Equal(new[] { "Касса", "Зал", "Канал 3" }, _grid.Controls.OfType<CameraTile>().Select(t => t.Title));
             for (int tile = 0; tile < 3; tile++)
@@ -64,7 +65,7 @@ namespace VideoConnect.Tests
             _device.FailingChannels.Add(1);
             _delay.Hang = true;
             Open(3);
-            PumpUntil(() => Shown[1] == TileStatus.CameraNotResponding && Shown[2] == TileStatus.Playing);
+            Wait.UntilPumped(() => Shown[1] == TileStatus.CameraNotResponding && Shown[2] == TileStatus.Playing);
 
             Assert.Equal("Камера не отвечает", TileStatusText.For(Shown[1]));
             Assert.Equal(RetryPolicy.ChannelRetry, Assert.Single(_delay.Asked));
@@ -75,7 +76,7 @@ namespace VideoConnect.Tests
         {
             _device.FailLogins = 2;
             Open(2);
-            PumpUntil(() => Shown.All(s => s == TileStatus.Playing));
+            Wait.UntilPumped(() => Shown.All(s => s == TileStatus.Playing));
 
             Assert.Equal(3, _device.LoginCount);
             Assert.Equal(new[] { RetryPolicy.DeviceDelay(0), RetryPolicy.DeviceDelay(1) }, _delay.Asked);
@@ -87,7 +88,7 @@ namespace VideoConnect.Tests
         {
             _device.Password = "другой";
             Open(3);
-            PumpUntil(() => Shown.All(s => s == TileStatus.WrongCredentials));
+            Wait.UntilPumped(() => Shown.All(s => s == TileStatus.WrongCredentials));
 
             Assert.Equal(1, _device.LoginCount);
             Assert.Empty(_delay.Asked);
@@ -100,12 +101,12 @@ namespace VideoConnect.Tests
         public void OlderGenerationStatusIsDropped()
         {
             Open(2);
-            PumpUntil(() => Shown.All(s => s == TileStatus.Playing));
+            Wait.UntilPumped(() => Shown.All(s => s == TileStatus.Playing));
 
             _sink.SetStatus(_switcher.Generation - 1, 0, TileStatus.NoConnection);
             // Posted after the stale one, so once it shows the stale one has been handled.
             _sink.SetStatus(_switcher.Generation, 1, TileStatus.Reconnecting);
-            PumpUntil(() => Shown[1] == TileStatus.Reconnecting);
+            Wait.UntilPumped(() => Shown[1] == TileStatus.Reconnecting);
 
             Assert.Equal(TileStatus.Playing, Shown[0]);
         }
@@ -114,18 +115,18 @@ namespace VideoConnect.Tests
         public void ExpandShowsMainStreamOnItsSurfaceAndCollapseRetiresIt()
         {
             Open(3);
-            PumpUntil(() => Shown.All(s => s == TileStatus.Playing));
+            Wait.UntilPumped(() => Shown.All(s => s == TileStatus.Playing));
 
             _grid.ShowExpanded(1);
             _switcher.ExpandAsync(1, _grid.ExpandedSurface.Handle);
-            PumpUntil(() => _device.CallsStartingWith("live 1 Main").Length == 1 && Shown.SequenceEqual(new[] { TileStatus.Playing }));
+            Wait.UntilPumped(() => _device.CallsStartingWith("live 1 Main").Length == 1 && Shown.SequenceEqual(new[] { TileStatus.Playing }));
             Assert.Equal(TileStatus.Playing, _grid.ExpandedSurface.Status);
 
             VideoSurface expanded = _grid.ExpandedSurface;
             _grid.ShowGrid();
             _switcher.CollapseAsync();
             int batch = _grid.SealRetired();
-            PumpUntil(() => Shown.Length == 3 && Shown.All(s => s == TileStatus.Playing));
+            Wait.UntilPumped(() => Shown.Length == 3 && Shown.All(s => s == TileStatus.Playing));
 
             Assert.NotEqual(0, batch);
             Assert.False(expanded.IsDisposed);
@@ -160,16 +161,6 @@ namespace VideoConnect.Tests
 
             _grid.Build(StoreLayout.VisibleCameras(store));
             _switcher.SwitchToAsync(store, _grid.TileHandles);
-        }
-
-        /// <summary>Waits with the UI thread's queue pumped, so the sink's posts run.</summary>
-        private static void PumpUntil(Func<bool> condition)
-        {
-            Wait.Until(() =>
-            {
-                Application.DoEvents();
-                return condition();
-            });
         }
 
         /// <summary>Keeps what the switcher sends and passes it on to the sink under test.</summary>

@@ -53,7 +53,7 @@ namespace VideoConnect.XmSdk
         /// H264_DVR_PlayBackControl action that sets the speed.
         /// The value is a speed step: -1 half speed, 0 normal, 1 to 4 double to sixteenfold.
         /// </summary>
-        internal const int PlayBackSpeed = 2;
+        internal const int PlayBackSetSpeed = 2;
 
         [DllImport(Dll, CallingConvention = CallingConvention.StdCall)]
         internal static extern bool H264_DVR_Init(DisconnectCallback disconnect, IntPtr user);

@@ -28,7 +28,7 @@ namespace VideoConnect.XmSdk
         private static ILog _log;
 
         /// <summary>
-        /// Starts the SDK once per process; a second call while it runs returns true at once.
+        /// Starts the SDK; a call while it already runs returns true at once.
         /// False when the library is missing or refuses to start, so no device can be reached.
         /// </summary>
         public static bool Init(ILog log)
@@ -54,7 +54,6 @@ namespace VideoConnect.XmSdk
                     return false;
                 }
                 _initialized = true;
-                _stopping = false;
                 log.Info("NetSdk: SDK запущен");
                 return true;
             }
@@ -62,30 +61,37 @@ namespace VideoConnect.XmSdk
 
         /// <summary>
         /// Refuses new calls, waits for the calls in flight to leave and stops the SDK. Does nothing
-        /// when the SDK was never started.
+        /// when the SDK was never started. The SDK is stopped outside the lock, so a download
+        /// callback it waits for can still reach the runtime.
         /// </summary>
         public static void Shutdown()
         {
             ILog log;
             lock (Sync)
             {
-                if (!_initialized) return;
+                if (!_initialized || _stopping) return;
                 _stopping = true;
                 while (_active > 0) Monitor.Wait(Sync);
-                _initialized = false;
                 Logins.Clear();
                 log = _log;
-                try
+            }
+            try
+            {
+                NetSdkNative.H264_DVR_Cleanup();
+                log.Info("NetSdk: SDK остановлен");
+            }
+            catch (Exception ex)
+            {
+                log.Error("NetSdk: остановка SDK: исключение", ex);
+            }
+            finally
+            {
+                lock (Sync)
                 {
-                    NetSdkNative.H264_DVR_Cleanup();
-                }
-                catch (Exception ex)
-                {
-                    log.Error("NetSdk: остановка SDK: исключение", ex);
-                    return;
+                    _initialized = false;
+                    _stopping = false;
                 }
             }
-            log.Info("NetSdk: SDK остановлен");
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using VideoConnect.Core.Archive;
 using VideoConnect.Core.Devices;
 
 namespace VideoConnect.XmSdk
@@ -7,8 +8,6 @@ namespace VideoConnect.XmSdk
     /// </summary>
     internal static class RecordMapDecoder
     {
-        internal const int MinutesPerDay = 1440;
-
         /// <summary>
         /// Nibble bit of a regular (continuous or manual) record.
         /// </summary>
@@ -31,8 +30,8 @@ namespace VideoConnect.XmSdk
         /// </summary>
         internal static RecordKind[] Decode(byte[] map24h)
         {
-            var minutes = new RecordKind[MinutesPerDay];
-            for (int i = 0; i < MinutesPerDay / 2; i++)
+            var minutes = new RecordKind[DayRecords.MinutesPerDay];
+            for (int i = 0; i < DayRecords.MinutesPerDay / 2; i++)
             {
                 minutes[2 * i] = Kind(map24h[i] & 0x0F);
                 minutes[2 * i + 1] = Kind(map24h[i] >> 4);

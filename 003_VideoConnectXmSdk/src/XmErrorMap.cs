@@ -5,62 +5,66 @@ namespace VideoConnect.XmSdk
     /// <summary>
     /// Переводит коды ошибок SDK в виды ошибок устройства.
     /// </summary>
+    /// <remarks>
+    /// The codes are the ones the stand-in in stubs/netsdk answers with; the maker's own table was
+    /// not at hand, so a real device may answer other codes, which then read as Unknown.
+    /// </remarks>
     internal static class XmErrorMap
     {
         /// <summary>
         /// The SDK did not answer within its wait.
         /// </summary>
-        internal const int Timeout = -10005;
+        internal const int Timeout = -105;
 
         /// <summary>
         /// The network failed under a call.
         /// </summary>
-        internal const int NetworkError = -10007;
+        internal const int NetworkError = -107;
 
         /// <summary>
         /// The handle or login id is not known to the device.
         /// </summary>
-        internal const int InvalidHandle = -10003;
+        internal const int InvalidHandle = -103;
 
         /// <summary>
         /// The password does not match the user.
         /// </summary>
-        internal const int WrongPassword = -11301;
+        internal const int WrongPassword = -301;
 
         /// <summary>
         /// The device has no such user.
         /// </summary>
-        internal const int NoSuchUser = -11302;
+        internal const int NoSuchUser = -302;
 
         /// <summary>
         /// The user is locked after too many wrong passwords.
         /// </summary>
-        internal const int UserLocked = -11303;
+        internal const int UserLocked = -303;
 
         /// <summary>
         /// The user is on the device's black list.
         /// </summary>
-        internal const int UserBlacklisted = -11304;
+        internal const int UserBlacklisted = -304;
 
         /// <summary>
         /// The device holds as many logins or streams as it allows.
         /// </summary>
-        internal const int TooManyConnections = -11305;
+        internal const int TooManyConnections = -305;
 
         /// <summary>
         /// The login id is no longer logged in.
         /// </summary>
-        internal const int NotLoggedIn = -11306;
+        internal const int NotLoggedIn = -306;
 
         /// <summary>
         /// The device could not be connected.
         /// </summary>
-        internal const int ConnectFailed = -11307;
+        internal const int ConnectFailed = -307;
 
         /// <summary>
         /// The search found no records.
         /// </summary>
-        internal const int NoFiles = -11501;
+        internal const int NoFiles = -501;
 
         /// <summary>
         /// Codes not listed, zero included, give Unknown.

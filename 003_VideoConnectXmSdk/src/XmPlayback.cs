@@ -44,7 +44,7 @@ namespace VideoConnect.XmSdk
         public bool SetSpeed(PlaybackSpeed speed)
         {
             // Half is step -1 and Normal step 0, so each step up doubles the speed.
-            return Control(NetSdkNative.PlayBackSpeed, (int)speed - (int)PlaybackSpeed.Normal, "скорость " + speed);
+            return Control(NetSdkNative.PlayBackSetSpeed, (int)speed - (int)PlaybackSpeed.Normal, "скорость " + speed);
         }
 
         private bool Control(int action, int value, string what)

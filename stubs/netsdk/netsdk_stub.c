@@ -39,13 +39,13 @@
 #define EXPORT __attribute__((visibility("default")))
 
 /* Error codes, the same values as in XmErrorMap.cs. */
-#define ERR_ILLEGAL_PARAM -10002
-#define ERR_INVALID_HANDLE -10003
-#define ERR_NOT_INITIALIZED -10001
-#define ERR_WRONG_PASSWORD -11301
-#define ERR_NO_SUCH_USER -11302
-#define ERR_NOT_LOGGED_IN -11306
-#define ERR_NO_FILES -11501
+#define ERR_ILLEGAL_PARAM -102
+#define ERR_INVALID_HANDLE -103
+#define ERR_NOT_INITIALIZED -101
+#define ERR_WRONG_PASSWORD -301
+#define ERR_NO_SUCH_USER -302
+#define ERR_NOT_LOGGED_IN -306
+#define ERR_NO_FILES -501
 
 /* Nibble bits of a day map, the same as in RecordMapDecoder.cs. */
 #define REC_REGULAR 0x1

@@ -12,7 +12,7 @@ namespace VideoConnect.App.Dialogs
         private const int RowsTop = 14;
         private const int RowHeight = 30;
         private const int LabelLeft = 12;
-        private const int LabelWidth = 110;
+        private const int LabelWidth = 150;
         private const int ControlLeft = LabelLeft + LabelWidth + 6;
         private const int ControlWidth = 250;
         private const int ButtonWidth = 90;
@@ -26,10 +26,11 @@ namespace VideoConnect.App.Dialogs
         {
             DialogStyle.Apply(this, title);
 
-            // OK has no DialogResult, so the form closes only when Accept lets it.
-            _ok = new Button { Text = "ОК", Size = new Size(ButtonWidth, ButtonHeight) };
+            // OK has no DialogResult, so the form closes only when Accept lets it. The buttons
+            // come last in the tab order, so the dialog opens with the focus in the first field.
+            _ok = new Button { Text = "ОК", Size = new Size(ButtonWidth, ButtonHeight), TabIndex = 1000 };
             _ok.Click += delegate { if (Accept()) DialogResult = DialogResult.OK; };
-            _cancel = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel, Size = new Size(ButtonWidth, ButtonHeight) };
+            _cancel = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel, Size = new Size(ButtonWidth, ButtonHeight), TabIndex = 1001 };
             Controls.Add(_ok);
             Controls.Add(_cancel);
             AcceptButton = _ok;
@@ -50,6 +51,7 @@ namespace VideoConnect.App.Dialogs
             });
             control.Location = new Point(ControlLeft, top);
             control.Width = ControlWidth;
+            control.TabIndex = _rows;
             Controls.Add(control);
             _rows++;
             PlaceButtons();

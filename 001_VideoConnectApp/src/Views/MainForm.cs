@@ -1341,6 +1341,7 @@ namespace VideoConnect.App.Views
             }
 
             _openStore = open;
+            UpdateHeader();
         }
 
         /// <summary>

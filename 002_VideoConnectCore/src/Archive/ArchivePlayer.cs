@@ -294,6 +294,7 @@ namespace VideoConnect.Core.Archive
 
             foreach (PlayTile tile in tiles)
             {
+                tile.Opened = false;
                 Report(pass, tile, first);
             }
 
@@ -473,10 +474,14 @@ namespace VideoConnect.Core.Archive
                 lock (_sync)
                 {
                     // The clock starts with the first window that plays.
-                    if (_anchorMoment == null && ReferenceEquals(session.Pass, pass))
+                    if (ReferenceEquals(session.Pass, pass))
                     {
-                        _anchorMoment = pass.Target;
-                        _anchorClock = _clock.Now;
+                        tile.Opened = true;
+                        if (_anchorMoment == null)
+                        {
+                            _anchorMoment = pass.Target;
+                            _anchorClock = _clock.Now;
+                        }
                     }
                     paused = _paused;
                     speed = _speed;
@@ -602,7 +607,7 @@ namespace VideoConnect.Core.Archive
             foreach (PlayTile tile in pass.Tiles.Where(which))
             {
                 // Only tiles whose playback opened are judged by the map; failures keep their own status.
-                if (tile.Status != TileStatus.Playing && tile.Status != TileStatus.RecordEnded && tile.Status != TileStatus.NoRecord) continue;
+                if (!tile.Opened) continue;
 
                 TileStatus? status = RecordStatus(tile, position.Value, day);
                 if (status != null && status != tile.Status) Report(pass, tile, status.Value);
@@ -1089,6 +1094,9 @@ namespace VideoConnect.Core.Archive
 
             /// <summary>The status last shown, under _sync.</summary>
             public TileStatus Status { get; set; }
+
+            /// <summary>Under _sync: the current pass opened the tile's playback.</summary>
+            public bool Opened { get; set; }
 
             public SemaphoreSlim Lock { get; } = new SemaphoreSlim(1, 1);
         }
