@@ -3,7 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Windows.Forms;
 using Newtonsoft.Json;
+using VideoConnect.App.Dialogs;
 using VideoConnect.Core.Devices;
 using VideoConnect.Core.Model;
 using VideoConnect.Core.Security;
@@ -15,14 +17,18 @@ namespace VideoConnect.Tests
 {
     public sealed class SettingsTests
     {
-        /// <summary>A protector whose texts open only on the "computer" that made them.</summary>
+        /// <summary>
+        /// A protector whose texts open only on the "computer" that made them; like DPAPI, the same
+        /// secret gives another text each time.
+        /// </summary>
         private sealed class MachineSecrets : ISecretProtector
         {
             private readonly string _machine;
+            private int _count;
             public MachineSecrets(string machine) { _machine = machine + ":"; }
-            public string Protect(string secret) => _machine + secret;
+            public string Protect(string secret) => _machine + ++_count + ":" + secret;
             public string Unprotect(string text) => text.StartsWith(_machine, StringComparison.Ordinal)
-                ? text.Substring(_machine.Length)
+                ? text.Substring(text.IndexOf(':', _machine.Length) + 1)
                 : throw new SecretUnavailableException("другой компьютер", null);
         }
 
@@ -85,6 +91,40 @@ namespace VideoConnect.Tests
 
             store.Cameras[0].Enabled = false;
             Assert.True(CameraMerge.CanEnableAnother(store));
+        }
+
+        /// <summary>Fills the device dialog as a user would (null leaves a field as shown) and presses OK.</summary>
+        private static DeviceConfig EditDevice(DeviceConfig device, ISecretProtector secrets, string name, string password)
+        {
+            using (var form = new DeviceEditForm(device, secrets))
+            {
+                // The text boxes in row order: name, host, user, password.
+                var boxes = form.Controls.OfType<TextBox>().ToList();
+                if (name != null) boxes[0].Text = name;
+                if (device == null) boxes[1].Text = "dvr.local";
+                if (password != null) boxes[3].Text = password;
+                form.Show();
+                form.AcceptButton.PerformClick();
+                return form.Result;
+            }
+        }
+
+        [Fact]
+        public void DeviceEdit_KeepsTheIdAndStoresThePasswordOnlyProtected()
+        {
+            var secrets = new MachineSecrets("pc1");
+            var device = Device(secrets.Protect("old"));
+
+            DeviceConfig renamed = EditDevice(device, secrets, "Касса", null);
+            DeviceConfig repassworded = EditDevice(device, secrets, null, "new");
+            DeviceConfig added = EditDevice(null, secrets, "Новый", "p");
+
+            Assert.Equal(new[] { device.Id, device.Id }, new[] { renamed.Id, repassworded.Id });
+            // An untouched password keeps its stored text, so opening and confirming is no change.
+            Assert.Equal(device.PasswordProtected, renamed.PasswordProtected);
+            Assert.Equal(new[] { "new", "p" }, new[] { repassworded, added }.Select(d => secrets.Unprotect(d.PasswordProtected)));
+            Assert.NotEqual(Guid.Empty, added.Id);
+            Assert.Equal(("Новый", "dvr.local", 34567, "admin"), (added.Name, added.Host, added.Port, added.User));
         }
 
         [Fact]

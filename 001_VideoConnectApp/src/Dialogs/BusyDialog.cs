@@ -72,7 +72,9 @@ namespace VideoConnect.App.Dialogs
         private void Finish()
         {
             _finished = true;
-            Close();
+            // Setting DialogResult ends the modal loop; Close() is ignored under Mono while
+            // another modal form is still the active one, which left the dialog up for good.
+            DialogResult = DialogResult.OK;
         }
     }
 }
