@@ -125,7 +125,7 @@ namespace VideoConnect.Tests
                 // The captions carry each tile's status text until it plays.
                 CameraTile[] tiles = Descendants(view).OfType<CameraTile>().ToArray();
                 Assert.Equal("Кам0 · " + TileStatusText.For(TileStatus.Connecting), tiles[0].Title);
-                PumpUntil(() => open.IsCompleted && tiles[0].Title == "Кам0" && tiles[1].Title == "Кам2"
+                Wait.UntilPumped(() => open.IsCompleted && tiles[0].Title == "Кам0" && tiles[1].Title == "Кам2"
                     && view.GetExportContext().Cameras.All(camera => camera.Minutes != null));
 
                 Assert.Equal(At, view.GetExportContext().Moment);
@@ -136,16 +136,6 @@ namespace VideoConnect.Tests
 
         private static IEnumerable<Control> Descendants(Control control) =>
             control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
-
-        /// <summary>Waits with the UI thread's queue pumped, so the view's posts run.</summary>
-        private static void PumpUntil(Func<bool> condition)
-        {
-            Wait.Until(() =>
-            {
-                Application.DoEvents();
-                return condition();
-            });
-        }
 
         [Fact]
         public void SeekAndSpeed_ReachThePlayback_AndTheSpeedOutlivesTheSeek()

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using VideoConnect.Core.Archive;
@@ -17,15 +16,8 @@ namespace VideoConnect.Tests
     {
         internal readonly ListLog Log = new ListLog();
 
-        [DllImport("libdl.so.2")]
-        private static extern IntPtr dlopen(string file, int mode);
-
         public NetSdkFixture()
         {
-            // xunit shadow-copies the assemblies, so Mono looks for the dllmap's target beside the
-            // copy and not in the test folder. Loaded here first, it is found by its soname.
-            if (Environment.OSVersion.Platform == PlatformID.Unix)
-                dlopen(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libnetsdk_stub.so"), 0x102);
             Environment.SetEnvironmentVariable("VC_STUB_USER", "admin");
             Environment.SetEnvironmentVariable("VC_STUB_PASSWORD", "secret");
             Environment.SetEnvironmentVariable("VC_STUB_CHANNELS", "4");
