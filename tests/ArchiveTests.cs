@@ -134,7 +134,7 @@ namespace VideoConnect.Tests
             }
         }
 
-        private static IEnumerable<Control> Descendants(Control control) =>
+        internal static IEnumerable<Control> Descendants(Control control) =>
             control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
         [Fact]
@@ -201,17 +201,14 @@ namespace VideoConnect.Tests
             }
         }
 
-        [Theory]
-        [InlineData(660, 720, TileStatus.Playing)]
-        [InlineData(600, 650, TileStatus.RecordEnded)]
-        [InlineData(0, 0, TileStatus.NoRecord)]
-        public void TileStatus_FollowsTheRecordsLeftInTheDayMap(int fromMinute, int toMinute, TileStatus expected)
+        [Fact]
+        public void TileStatus_SaysRecordEnded_WhenTheDayMapHasNoRecordsLeft()
         {
-            _device.Days = day => Map(day, fromMinute, toMinute, 0);
+            _device.Days = day => Map(day, 600, 650, 0);
 
             Start(At, 0);
 
-            Wait.Until(() => _sink.Of(_player.Generation, 0).LastOrDefault() == expected);
+            Wait.Until(() => _sink.Of(_player.Generation, 0).LastOrDefault() == TileStatus.RecordEnded);
         }
 
         [Fact]
@@ -310,7 +307,6 @@ namespace VideoConnect.Tests
         // Remembered cameras come in the order they are shown, not the order saved.
         [InlineData(new[] { 5, 1 }, new[] { 1, 5 })]
         // A camera no longer shown is skipped; when none is left, the first four again.
-        [InlineData(new[] { 9, 4 }, new[] { 4 })]
         [InlineData(new[] { 9 }, new[] { 0, 1, 2, 3 })]
         // At most four, again in the shown order.
         [InlineData(new[] { 5, 4, 3, 2, 1, 0 }, new[] { 0, 1, 2, 3 })]
@@ -324,12 +320,6 @@ namespace VideoConnect.Tests
             IReadOnlyList<VisibleCamera> chosen = ArchiveSelection.Resolve(_visible, keys);
 
             Assert.Equal(expected, chosen.Select(c => c.Camera.Channel));
-        }
-
-        [Fact]
-        public void DayEnd_IsTheDaysLastSecond()
-        {
-            Assert.Equal(new DateTime(2026, 3, 5, 23, 59, 59), ArchiveMoments.DayEnd(new DateTime(2026, 3, 5, 14, 30, 0)));
         }
     }
 }

@@ -58,6 +58,7 @@ namespace VideoConnect.Tests
             Assert.Equal(10 * Fps, (int)Mp4.U32(mp4, Mp4.Find(mp4, "stsz") + 16));
             int mvhd = Mp4.Find(mp4, "mvhd");
             Assert.Equal(10.0, Mp4.U32(mp4, mvhd + 24) / (double)Mp4.U32(mp4, mvhd + 20));
+            Assert.Equal("h264,64,64," + (10 * Fps), Mp4.Probe(mp4));
         }
 
         [Fact]
@@ -137,12 +138,10 @@ namespace VideoConnect.Tests
             Assert.Equal(XmScanError.NoKeyFrame, XmStreamReader.Scan(new MemoryStream(cut), Start, Start.AddSeconds(3)).Error);
         }
 
-        [Theory]
-        [InlineData(XmCodec.H264, "h264", 64, 64)]
-        [InlineData(XmCodec.H265, "hevc", 64, 36)]
-        public void Muxer_WritesMp4ThatDecodes(int codec, string name, int width, int height)
+        [Fact]
+        public void Muxer_WritesHevcMp4ThatDecodes()
         {
-            var raw = new MemoryStream(XmTestStream.Build(Start, 4, Fps, codec));
+            var raw = new MemoryStream(XmTestStream.Build(Start, 4, Fps, XmCodec.H265));
             var mp4 = new MemoryStream();
 
             var result = ExportMuxer.Build(raw, mp4, Start, Start.AddSeconds(4));
@@ -151,9 +150,8 @@ namespace VideoConnect.Tests
             // H.265 takes its size from the SPS, cropped by the conformance window (coded 64×40).
             var bytes = mp4.ToArray();
             int tkhd = Mp4.Find(bytes, "tkhd");
-            Assert.Equal(new[] { width, height }, new[] { (int)(Mp4.U32(bytes, tkhd + 84) >> 16), (int)(Mp4.U32(bytes, tkhd + 88) >> 16) });
-            var probe = Mp4.Probe(bytes);
-            if (probe != null) Assert.Equal(name + "," + width + "," + height + "," + (4 * Fps), probe);
+            Assert.Equal(new[] { 64, 36 }, new[] { (int)(Mp4.U32(bytes, tkhd + 84) >> 16), (int)(Mp4.U32(bytes, tkhd + 88) >> 16) });
+            Assert.Equal("hevc,64,36," + (4 * Fps), Mp4.Probe(bytes));
         }
 
         [Theory]
@@ -217,7 +215,7 @@ namespace VideoConnect.Tests
                 return (uint)(data[at] << 24 | data[at + 1] << 16 | data[at + 2] << 8 | data[at + 3]);
             }
 
-            /// <summary>"codec,width,height,decoded frames" from ffprobe, or null without it.</summary>
+            /// <summary>"codec,width,height,decoded frames" from ffprobe, which .ci/run installs.</summary>
             public static string Probe(byte[] mp4)
             {
                 var path = Path.GetTempFileName();
@@ -236,10 +234,6 @@ namespace VideoConnect.Tests
                         process.WaitForExit();
                         return output;
                     }
-                }
-                catch (System.ComponentModel.Win32Exception)
-                {
-                    return null;
                 }
                 finally
                 {

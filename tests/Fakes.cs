@@ -43,7 +43,7 @@ namespace VideoConnect.Tests
 
             public event EventHandler<DeviceDisconnectedEventArgs> Disconnected { add { } remove { } }
 
-            public int ChannelCount => _loggedIn ? _device.Channels : 0;
+            private int ChannelCount => _loggedIn ? _device.Channels : 0;
 
             public Task<DeviceResult> LoginAsync(DeviceEndpoint endpoint, CancellationToken ct)
             {

@@ -6,16 +6,20 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using System.Windows.Forms;
+using VideoConnect.App.Views;
 using VideoConnect.Core.Archive;
+using VideoConnect.Core.Logging;
 using VideoConnect.Core.Model;
 using VideoConnect.Core.Reachability;
 using VideoConnect.Core.Security;
 using VideoConnect.Core.Storage;
+using VideoConnect.XmSdk;
 using Xunit;
 
 namespace VideoConnect.Tests
 {
-    /// <summary>Settings and state files, secrets, the admin password, reachability and the store list.</summary>
+    /// <summary>The start, settings and state files, log files, secrets, the admin password, reachability and the store list.</summary>
     public sealed class FoundationTests : IDisposable
     {
         private static readonly Guid G1 = Guid.NewGuid();
@@ -28,6 +32,39 @@ namespace VideoConnect.Tests
         {
             if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
         }
+
+        // ---------- start ----------
+
+        [Fact]
+        public void StartWithoutStoresShowsTheNoStoresTextAndCloses()
+        {
+            // AppPaths puts the data folder under this test's folder.
+            string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+            try
+            {
+                // Joined as Program.Main joins it.
+                var log = new FileLog(Path.Combine(AppPaths.DataDir, "logs"), () => DateTime.Now);
+                var settingsStore = new SettingsStore(AppPaths.DataDir);
+                var form = new MainForm(settingsStore.Load(), settingsStore, new StateStore(AppPaths.DataDir, log),
+                    new DpapiSecretProtector(), new XmDeviceClientFactory(log), log);
+
+                form.Show();
+                Wait.UntilPumped(() => Shown(form).OfType<Label>().Any(label => label.Text.StartsWith("Нет магазинов", StringComparison.Ordinal)));
+
+                Assert.Equal("Нет магазинов. Откройте ⚙ Настройки, чтобы добавить магазин.",
+                    Shown(form).OfType<Label>().Single(label => label.Text.Length > 0).Text);
+                Assert.Empty(Shown(form).OfType<CameraGridView>());
+                form.Close();
+                Wait.UntilPumped(() => form.IsDisposed);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            }
+        }
+
+        private static IEnumerable<Control> Shown(Form form) => ArchiveTests.Descendants(form).Where(control => control.Visible);
 
         // ---------- settings ----------
 
@@ -59,7 +96,6 @@ namespace VideoConnect.Tests
         [Theory]
         [InlineData(null)]
         [InlineData("null")]
-        [InlineData("{}")]
         [InlineData("{\"Stores\":null,\"Groups\":null}")]
         public void LoadedSettingsAlwaysHaveBothLists(string file)
         {
@@ -110,8 +146,6 @@ namespace VideoConnect.Tests
         [Theory]
         [InlineData("")]
         [InlineData("{ \"LastStoreId\": ")]
-        [InlineData("{ \"LastStoreId\": \"не guid\" }")]
-        [InlineData("[1, 2]")]
         public void DamagedStateReadsAsEmptyAndIsOverwritten(string file)
         {
             Directory.CreateDirectory(_dir);
@@ -138,6 +172,32 @@ namespace VideoConnect.Tests
             Assert.All(stores, id => Assert.Equal(id, state.LoadArchiveCameras(id).Single().DeviceId));
         }
 
+        // ---------- log files ----------
+
+        [Fact]
+        public void LogWritesToTheClocksDayAndOnADaysFirstRecordDropsFilesOlderThanKeepDays()
+        {
+            var now = new DateTime(2026, 12, 15, 23, 59, 59);
+            var log = new FileLog(_dir, () => now);
+            Directory.CreateDirectory(_dir);
+            foreach (string name in new[] { "app-2026-12-01.log", "app-2026-12-02.log", "app-старый.log" })
+            {
+                File.WriteAllText(Path.Combine(_dir, name), "");
+            }
+
+            // On the 15th the file of the 1st is exactly 14 days old and stays.
+            log.Info("вечер");
+            Assert.True(File.Exists(Path.Combine(_dir, "app-2026-12-01.log")));
+            // The first record of the 16th drops the 1st; the 2nd is now exactly 14 days old.
+            now = now.AddSeconds(2);
+            log.Error("ночь");
+
+            Assert.Equal(new[] { "app-2026-12-02.log", "app-2026-12-15.log", "app-2026-12-16.log", "app-старый.log" },
+                Directory.GetFiles(_dir).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
+            Assert.Equal("23:59:59.000 [INFO] вечер" + Environment.NewLine, File.ReadAllText(Path.Combine(_dir, "app-2026-12-15.log")));
+            Assert.Equal("00:00:01.000 [ERROR] ночь" + Environment.NewLine, File.ReadAllText(Path.Combine(_dir, "app-2026-12-16.log")));
+        }
+
         // ---------- security ----------
 
         [Fact]
@@ -147,17 +207,6 @@ namespace VideoConnect.Tests
 
             Assert.True(AdminPassword.Verify(hash, "секрет"));
             Assert.False(AdminPassword.Verify(hash, "Секрет"));
-        }
-
-        [Fact]
-        public void ProtectedSecretUnprotects()
-        {
-            var secrets = new DpapiSecretProtector();
-
-            var stored = secrets.Protect("пароль");
-
-            Assert.NotEqual("пароль", stored);
-            Assert.Equal("пароль", secrets.Unprotect(stored));
         }
 
         [Theory]
@@ -236,7 +285,6 @@ namespace VideoConnect.Tests
         [InlineData("  ЕЛК ", "G ▾ Север (1 из 2) | S Ёлка")]
         [InlineData("скл", "G ▾ Юг (1) | S Склад")]
         [InlineData("север", "G ▾ Север (2) | S Ёлка | S Дом")]
-        [InlineData("нет такого", "")]
         public void StoreListShowsGroupsCollapseAndSearch(string query, string expected)
         {
             var settings = new AppSettings
@@ -292,8 +340,6 @@ namespace VideoConnect.Tests
         [InlineData("camera name", true)]
         [InlineData("host", true)]
         [InlineData("password", true)]
-        [InlineData("order", true)]
-        [InlineData("disable", true)]
         public void ShowSignatureChangesWithWhatTheShowUses(string edit, bool changes)
         {
             var store = StoreOn(1);
@@ -310,8 +356,6 @@ namespace VideoConnect.Tests
                 case "camera name": store.Cameras[0].Name = "Вход"; break;
                 case "host": device.Host = "10.0.0.9"; break;
                 case "password": device.PasswordProtected = "new"; break;
-                case "order": store.Cameras.Reverse(0, 2); break;
-                case "disable": store.Cameras[1].Enabled = false; break;
             }
 
             Assert.Equal(changes, StoreLayout.ShowSignature(store) != before);

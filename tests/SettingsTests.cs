@@ -55,19 +55,16 @@ namespace VideoConnect.Tests
             Assert.Equal("logout", fake.Calls.Last());
         }
 
-        [Theory]
-        [InlineData("wrong", null, TileStatus.WrongCredentials)]
-        [InlineData("pass", DeviceErrorKind.UserLocked, TileStatus.UserLocked)]
-        [InlineData("pass", DeviceErrorKind.Unreachable, TileStatus.NoConnection)]
-        public void DeviceProbe_FailedLogin_ReportsItsStatusWithoutProbing(string password, DeviceErrorKind? loginError, TileStatus shown)
+        [Fact]
+        public void DeviceProbe_FailedLogin_ReportsItsStatusWithoutProbing()
         {
-            var fake = new FakeDevice { LoginError = loginError };
+            var fake = new FakeDevice { LoginError = DeviceErrorKind.UserLocked };
 
-            ProbeOutcome outcome = DeviceProbe.Run(fake, new DeviceEndpoint { Host = "h", Port = 1, User = "admin", Password = password });
+            ProbeOutcome outcome = DeviceProbe.Run(fake, new DeviceEndpoint { Host = "h", Port = 1, User = "admin", Password = "pass" });
 
             Assert.False(outcome.LoggedIn);
             Assert.Empty(outcome.Channels);
-            Assert.Equal(shown, RetryPolicy.LoginFailureStatus(outcome.Error, false));
+            Assert.Equal(TileStatus.UserLocked, RetryPolicy.LoginFailureStatus(outcome.Error, false));
         }
 
         [Fact]

@@ -9,11 +9,6 @@ namespace VideoConnect.XmSdk
     internal static class RecordMapDecoder
     {
         /// <summary>
-        /// Nibble bit of a regular (continuous or manual) record.
-        /// </summary>
-        private const int RegularBit = 0x1;
-
-        /// <summary>
         /// Nibble bit of an alarm record.
         /// </summary>
         private const int AlarmBit = 0x2;

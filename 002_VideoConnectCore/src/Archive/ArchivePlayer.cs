@@ -949,7 +949,6 @@ namespace VideoConnect.Core.Archive
 
             return new ArchiveState
             {
-                Generation = _generation,
                 Day = day,
                 Target = _target,
                 Position = PositionNow(),

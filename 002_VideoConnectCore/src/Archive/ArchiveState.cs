@@ -7,9 +7,6 @@ namespace VideoConnect.Core.Archive
     /// <summary>Снимок состояния проигрывателя архива.</summary>
     public sealed class ArchiveState
     {
-        /// <summary>Номер показа; статусы и ответы прежних номеров устарели.</summary>
-        public int Generation { get; internal set; }
-
         /// <summary>Показанные сутки (полночь).</summary>
         public DateTime Day { get; internal set; }
 

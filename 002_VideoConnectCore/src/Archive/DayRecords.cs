@@ -14,11 +14,8 @@ namespace VideoConnect.Core.Archive
 
         public DayRecords(DateTime day, Dictionary<int, RecordKind[]> channels)
         {
-            Day = day.Date;
             _channels = channels ?? throw new ArgumentNullException(nameof(channels));
         }
-
-        public DateTime Day { get; }
 
         /// <summary>Сутки без записей ни на одном канале.</summary>
         public static DayRecords Empty(DateTime day)

@@ -12,9 +12,6 @@ namespace VideoConnect.Core.Devices
         /// <summary>Raised at most once per login when the device stops answering.</summary>
         event EventHandler<DeviceDisconnectedEventArgs> Disconnected;
 
-        /// <summary>Channels reported by the current login; 0 when logged out.</summary>
-        int ChannelCount { get; }
-
         Task<DeviceResult> LoginAsync(DeviceEndpoint endpoint, CancellationToken ct);
 
         Task LogoutAsync();
@@ -50,8 +47,6 @@ namespace VideoConnect.Core.Devices
     /// <summary>Воспроизведение архива канала; Dispose его останавливает.</summary>
     public interface IPlayback : IDisposable
     {
-        int Channel { get; }
-
         /// <summary>Pauses or resumes; false when the device refused.</summary>
         bool SetPaused(bool paused);
 
