@@ -62,6 +62,14 @@ namespace VideoConnect.Tests
         }
 
         [Fact]
+        public async Task Span_EndedThenLinkClosedBeforeThePoll_IsDone()
+        {
+            _device.ProgressAfterEnd = -1;
+
+            Assert.Equal(ExportStage.Done, (await RunAsync(Start, Start.AddSeconds(10))).Stage);
+        }
+
+        [Fact]
         public async Task CancelledExport_LeavesNoFile()
         {
             _device.DownloadGate.Reset();

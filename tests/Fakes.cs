@@ -27,6 +27,8 @@ namespace VideoConnect.Tests
         public Func<int, DateTime, DateTime, byte[]> Download = (channel, from, to) => null;
         /// <summary>A download waits on this before it streams, so a test can cancel it midway.</summary>
         public ManualResetEventSlim DownloadGate = new ManualResetEventSlim(true);
+        /// <summary>The progress a download reads once its end is reported; -1 as when the recorder then closes the link.</summary>
+        public int ProgressAfterEnd = 100;
         public readonly ConcurrentQueue<string> Calls = new ConcurrentQueue<string>();
         public int LoginCount;
 
@@ -107,7 +109,7 @@ namespace VideoConnect.Tests
                 _device.Calls.Enqueue("download " + channel + " " + from.ToString("yyyy-MM-dd HH:mm:ss") + " " + to.ToString("HH:mm:ss"));
                 byte[] data = _device.Download(channel, from, to);
                 if (data == null) return Task.FromResult(new DownloadOpenResult { Error = DeviceErrorKind.NoRecords });
-                var download = new RecordDownload();
+                var download = new RecordDownload { AfterEnd = _device.ProgressAfterEnd };
                 Task.Run(() =>
                 {
                     _device.DownloadGate.Wait();
@@ -149,8 +151,9 @@ namespace VideoConnect.Tests
         private sealed class RecordDownload : IRecordDownload
         {
             public volatile bool Disposed;
+            public int AfterEnd;
             public bool EndReported { get; set; }
-            public Task<int> GetProgressAsync() => Task.FromResult(EndReported ? 100 : 0);
+            public Task<int> GetProgressAsync() => Task.FromResult(EndReported ? AfterEnd : 0);
             public void Dispose() { Disposed = true; }
         }
     }

@@ -136,6 +136,18 @@ namespace VideoConnect.Tests
         }
 
         [Fact]
+        public void DisposeWhileShown_RetiredSessionClosedEndsAfterTheLogout()
+        {
+            Open(2);
+            Wait.UntilPumped(() => Shown.All(s => s == TileStatus.Playing));
+
+            _switcher.Dispose();
+
+            Assert.True(_switcher.RetiredSessionClosed.Wait(5000));
+            Assert.Single(_device.CallsStartingWith("logout"));
+        }
+
+        [Fact]
         public void EveryStatusHasAText()
         {
             foreach (TileStatus status in Enum.GetValues(typeof(TileStatus)))

@@ -180,6 +180,21 @@ namespace VideoConnect.Tests
             Assert.Equal(4, Directory.GetFiles(_folder, "*", SearchOption.AllDirectories).Length);
         }
 
+        [Fact]
+        public void StopFromAChangedHandler_EndsWhileATaskWorks()
+        {
+            var runner = StartRunner();
+            _device.DownloadGate.Reset();
+            runner.Add(Request(Day1));
+            Wait.Until(() => _device.CallsStartingWith("download ").Length == 1);
+            var stopped = new TaskCompletionSource<bool>();
+            runner.Changed += (sender, task) => { if (!stopped.Task.IsCompleted) stopped.TrySetResult(runner.StopAsync().Wait(5000)); };
+
+            runner.Add(Request(Day2));
+
+            Assert.True(stopped.Task.Result);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

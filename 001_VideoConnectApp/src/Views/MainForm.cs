@@ -1799,7 +1799,7 @@ namespace VideoConnect.App.Views
                     RunPeriodCommand("повторить неудавшиеся", () => _periodRunner.RetryFailed(id));
                     break;
                 case PeriodCommand.Cancel:
-                    RunPeriodCommand("отменить задание", () => _periodRunner.CancelAsync(id));
+                    RunPeriodCommand("отменить задание", () => _periodRunner.CancelAsync(id).GetAwaiter().GetResult());
                     break;
                 case PeriodCommand.Remove:
                     RunPeriodCommand("убрать из списка", () => _periodRunner.Remove(id));

@@ -158,9 +158,7 @@ namespace VideoConnect.App.Views
                     if (_text.TextLength == 0)
                     {
                         // Поиск пустой — Escape обрабатывается обычным порядком.
-                        base.ProcessCmdKey(ref msg, keyData);
-                        // Returns true whatever the base did with the key.
-                        return true;
+                        return base.ProcessCmdKey(ref msg, keyData);
                     }
 
                     EscapePressed?.Invoke();

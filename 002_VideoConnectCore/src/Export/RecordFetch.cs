@@ -194,14 +194,14 @@ namespace VideoConnect.Core.Export
                 // Read before EndReported is polled. An end signalled earlier, for example through
                 // MarkConnectionLost, lets a negative progress pass as finished.
                 bool signalled = EndSignalled;
+                bool ended = Download.EndReported;
                 // A negative value, including the one set after an exception above, means the link
-                // is gone unless the end was already signalled.
-                if (device < 0 && !signalled)
+                // is gone unless the end was already signalled or reported.
+                if (device < 0 && !signalled && !ended)
                 {
                     _log.Info(_prefix + "ход скачивания " + device + ": связь прервалась");
                     throw new DownloadFailure(DownloadFailureKind.ConnectionLost);
                 }
-                bool ended = Download.EndReported;
                 if (device >= 100 || ended)
                 {
                     MarkEndSignalled();

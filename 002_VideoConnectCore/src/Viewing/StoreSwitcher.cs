@@ -87,7 +87,7 @@ namespace VideoConnect.Core.Viewing
 
         /// <summary>
         /// Задача полного закрытия магазина, снятого последним вызовом
-        /// SwitchToAsync.
+        /// SwitchToAsync; после Dispose - всех снятых магазинов.
         /// </summary>
         public Task RetiredSessionClosed
         {
@@ -289,6 +289,10 @@ namespace VideoConnect.Core.Viewing
                 // Returns without waiting for the close. Await StopAsync or RetiredSessionClosed
                 // to know when devices are logged out.
                 RetireCurrent();
+                lock (_closings)
+                {
+                    _retiredSessionClosed = Task.WhenAll(_closings.ToArray());
+                }
             }
         }
 

@@ -1609,6 +1609,10 @@ namespace VideoConnect.Core.Export.Period
 
         private async Task WaitStoppedAsync(IReadOnlyList<Task> completions)
         {
+            // Taken on the caller's thread, before the await moves the rest to another one.
+            Task own;
+            lock (_raiseSync)
+                own = _deliveryThread == Environment.CurrentManagedThreadId ? _delivery : null;
             await Task.WhenAll(completions).ConfigureAwait(false);
             // Cleanup failures must not keep StopAsync from finishing.
             try { CleanupKeptDays(); }
@@ -1619,7 +1623,7 @@ namespace VideoConnect.Core.Export.Period
                 // Loops because a delivery can end and a new one start for events queued in the
                 // meantime.
                 lock (_raiseSync)
-                    delivery = _deliveryThread == Environment.CurrentManagedThreadId ? null : _delivery;
+                    delivery = _delivery == own ? null : _delivery;
                 if (delivery == null) return;
                 await delivery.ConfigureAwait(false);
             }
