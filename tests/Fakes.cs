@@ -27,6 +27,8 @@ namespace VideoConnect.Tests
         public Func<int, DateTime, DateTime, byte[]> Download = (channel, from, to) => null;
         /// <summary>A download waits on this before it streams, so a test can cancel it midway.</summary>
         public ManualResetEventSlim DownloadGate = new ManualResetEventSlim(true);
+        /// <summary>A logout waits on this, so a test can see what waits for it.</summary>
+        public ManualResetEventSlim LogoutGate = new ManualResetEventSlim(true);
         /// <summary>The progress a download reads once its end is reported; -1 as when the recorder then closes the link.</summary>
         public int ProgressAfterEnd = 100;
         public readonly ConcurrentQueue<string> Calls = new ConcurrentQueue<string>();
@@ -61,6 +63,7 @@ namespace VideoConnect.Tests
 
             public Task LogoutAsync()
             {
+                _device.LogoutGate.Wait();
                 _device.Calls.Enqueue("logout");
                 _loggedIn = false;
                 return Task.CompletedTask;

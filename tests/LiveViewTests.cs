@@ -38,6 +38,7 @@ namespace VideoConnect.Tests
 
         public void Dispose()
         {
+            _device.LogoutGate.Set();
             _switcher.StopAsync().Wait(5000);
             _switcher.Dispose();
             _form.Dispose();
@@ -141,8 +142,11 @@ namespace VideoConnect.Tests
             Open(2);
             Wait.UntilPumped(() => Shown.All(s => s == TileStatus.Playing));
 
+            _device.LogoutGate.Reset();
             _switcher.Dispose();
 
+            Assert.False(_switcher.RetiredSessionClosed.Wait(200));
+            _device.LogoutGate.Set();
             Assert.True(_switcher.RetiredSessionClosed.Wait(5000));
             Assert.Single(_device.CallsStartingWith("logout"));
         }
