@@ -288,11 +288,7 @@ namespace VideoConnect.Core.Viewing
                 _disposed = true;
                 // Returns without waiting for the close. Await StopAsync or RetiredSessionClosed
                 // to know when devices are logged out.
-                RetireCurrent();
-                lock (_closings)
-                {
-                    _retiredSessionClosed = Task.WhenAll(_closings.ToArray());
-                }
+                _retiredSessionClosed = StopAsync();
             }
         }
 
