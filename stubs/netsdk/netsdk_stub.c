@@ -5,7 +5,7 @@
  * so that VideoConnect can log in, probe channels, list record days, read a day's record map,
  * open live view and playback (nothing is drawn) and download records under Mono on Linux.
  * VideoConnect.XmSdk.dll.config maps "NetSdk.dll" to this library (libnetsdk_stub.so), which the
- * build of 003_VideoConnectXmSdk compiles with gcc.
+ * build of VideoConnect.XmSdk compiles with gcc.
  *
  * The exported functions take the arguments that NetSdkNative.cs declares and read and write the
  * buffers at the offsets that XmDeviceClient.cs uses. Error codes are the ones XmErrorMap.cs maps.

@@ -1,7 +1,7 @@
 /*
  * STAND-IN for the two Windows calls VideoConnect.exe makes that Mono on Linux lacks. App.config
  * (copied to VideoConnect.exe.config) maps kernel32.dll and user32.dll to this library
- * (libwin32_stub.so), which the build of 003_VideoConnectXmSdk compiles with gcc.
+ * (libwin32_stub.so), which the build of VideoConnect.XmSdk compiles with gcc.
  */
 #include <stdint.h>
 
