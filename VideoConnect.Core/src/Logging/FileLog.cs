@@ -34,7 +34,7 @@ namespace VideoConnect.Core.Logging
         /// Removes logs older than <paramref name="keepDays"/> days, counting from today.
         /// Nothing is removed when the folder does not exist.
         /// </summary>
-        public void CleanupOld(int keepDays = 14)
+        public void CleanupOld(int keepDays = KeepDays)
         {
             try
             {
