@@ -73,7 +73,7 @@ namespace VideoConnect.Core.Storage
             {
                 List<ArchiveCameraKey> keys = null;
                 if (s.ArchiveCameras != null) s.ArchiveCameras.TryGetValue(storeId, out keys);
-                return (IReadOnlyList<ArchiveCameraKey>)keys;
+                return keys;
             });
         }
 
