@@ -42,13 +42,13 @@ namespace VideoConnect.Core.Devices
         public int SdkCode { get; set; }
     }
 
-    /// <summary>Дни канала, в которых есть записи.</summary>
+    /// <summary>Дни месяца, в которых есть записи.</summary>
     public sealed class RecordDaysResult
     {
         public bool Success { get; set; }
 
         /// <summary>
-        /// These are the channel's days that have records, as plain numbers.
+        /// The days of the month (1..31) that have records on any channel.
         /// </summary>
         public IReadOnlyCollection<int> Days { get; set; }
 
