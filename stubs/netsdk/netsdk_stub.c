@@ -216,7 +216,7 @@ static int alloc_handle(enum handle_kind kind, int login)
     return fail(ERR_ILLEGAL_PARAM);
 }
 
-static int take_handle(int handle, enum handle_kind kind)
+static int valid_handle(int handle, enum handle_kind kind)
 {
     if (handle <= 0 || handle >= MAX_HANDLES || handles[handle].kind != kind) return 0;
     return 1;
@@ -317,7 +317,7 @@ EXPORT int H264_DVR_StopRealPlay(int handle, void *hwnd)
 {
     (void)hwnd;
     pthread_mutex_lock(&lock);
-    int ok = take_handle(handle, H_LIVE);
+    int ok = valid_handle(handle, H_LIVE);
     if (ok) handles[handle].kind = H_FREE;
     pthread_mutex_unlock(&lock);
     return ok ? 1 : fail(ERR_INVALID_HANDLE);
@@ -422,7 +422,7 @@ EXPORT int H264_DVR_PlayBackByTime_V2(int login_id, const void *find_info, void 
 EXPORT int H264_DVR_PlayBackControl(int handle, int action, int value)
 {
     pthread_mutex_lock(&lock);
-    int ok = take_handle(handle, H_PLAYBACK);
+    int ok = valid_handle(handle, H_PLAYBACK);
     pthread_mutex_unlock(&lock);
     if (!ok) return fail(ERR_INVALID_HANDLE);
     if (action == PLAY_PAUSE || action == PLAY_CONTINUE) return 1;
@@ -433,7 +433,7 @@ EXPORT int H264_DVR_PlayBackControl(int handle, int action, int value)
 EXPORT int H264_DVR_StopPlayBack(int handle)
 {
     pthread_mutex_lock(&lock);
-    int ok = take_handle(handle, H_PLAYBACK);
+    int ok = valid_handle(handle, H_PLAYBACK);
     if (ok) handles[handle].kind = H_FREE;
     pthread_mutex_unlock(&lock);
     return ok ? 1 : fail(ERR_INVALID_HANDLE);
@@ -557,7 +557,7 @@ EXPORT int H264_DVR_GetFileByTime(int login_id, const void *find_info, const cha
 EXPORT int H264_DVR_GetDownloadPos(int handle)
 {
     pthread_mutex_lock(&lock);
-    int ok = take_handle(handle, H_DOWNLOAD);
+    int ok = valid_handle(handle, H_DOWNLOAD);
     int percent = -1;
     if (ok)
     {
@@ -587,7 +587,7 @@ static void stop_download(struct download *dl)
 EXPORT int H264_DVR_StopGetFile(int handle)
 {
     pthread_mutex_lock(&lock);
-    int ok = take_handle(handle, H_DOWNLOAD);
+    int ok = valid_handle(handle, H_DOWNLOAD);
     struct download *dl = ok ? handles[handle].download : NULL;
     if (ok) handles[handle].kind = H_FREE;
     pthread_mutex_unlock(&lock);
