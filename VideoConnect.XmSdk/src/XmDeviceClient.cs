@@ -199,11 +199,10 @@ namespace VideoConnect.XmSdk
                     int loginId = 0;
                     int error = 0;
                     int sdkCode = 0;
-                    bool queryCancelled = false;
+                    bool cancelledInQueue = false;
                     // Every successful TryEnter is paired with Exit in finally. The runtime is
                     // left before the result is interpreted; CloseLogin enters again on its own.
-                    bool entered = NetSdkRuntime.TryEnter();
-                    if (!entered)
+                    if (!NetSdkRuntime.TryEnter())
                     {
                         _log.Error("NetSdk: вход " + address + " невозможен, SDK не инициализирован или выгружается", null);
                         return LoginAttempt.Failed(address, DeviceErrorKind.Unknown, 0);
@@ -220,7 +219,7 @@ namespace VideoConnect.XmSdk
                             // cancelled afterwards.
                             if (ct.IsCancellationRequested)
                             {
-                                queryCancelled = true;
+                                cancelledInQueue = true;
                             }
                             else
                             {
@@ -243,7 +242,7 @@ namespace VideoConnect.XmSdk
                     {
                         NetSdkRuntime.Exit();
                     }
-                    if (queryCancelled)
+                    if (cancelledInQueue)
                     {
                         _log.Info("NetSdk: вход " + address + " отменён за " + loginMs
                             + " мс ожидания очереди входов, DLL не вызывалась");
