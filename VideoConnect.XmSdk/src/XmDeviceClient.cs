@@ -71,7 +71,6 @@ namespace VideoConnect.XmSdk
         /// </summary>
         private static readonly object LoginLock = new object();
 
-
         public XmDeviceClient(ILog log)
         {
             _log = log;
@@ -736,12 +735,10 @@ namespace VideoConnect.XmSdk
             Marshal.WriteInt32(query, 0, maskHigh);
             Marshal.WriteInt32(query, 4, maskLow);
             Marshal.WriteInt32(query, 8, 0);
-            NetSdkNative.WriteSystemTime(
-                query, 12, day);
+            NetSdkNative.WriteSystemTime(query, 12, day);
             // The end time is the last second of the same day. For example, 05.03 00:00:00 to
             // 05.03 23:59:59.
-            NetSdkNative.WriteSystemTime(
-                query, 44, day.AddDays(1).AddSeconds(-1));
+            NetSdkNative.WriteSystemTime(query, 44, day.AddDays(1).AddSeconds(-1));
             Marshal.WriteInt32(query, 76, 0);
             Marshal.WriteInt32(query, 80, 0);
             Marshal.WriteInt32(query, 84, 0);
@@ -877,7 +874,6 @@ namespace VideoConnect.XmSdk
         {
             if (Volatile.Read(ref _disposed) != 0) throw new ObjectDisposedException(nameof(XmDeviceClient));
         }
-
 
         private static int _lastDownloadUser;
 
