@@ -257,7 +257,7 @@ namespace VideoConnect.App.Views
         /// Обновляет точку доступности магазина. Перерисовывает только его строку,
         /// а не весь список.
         /// </summary>
-        public void SetReachability(Guid storeId, StoreReachability r)
+        public void SetReachability(Guid storeId, StoreReachability reachability)
         {
             // Ids unknown to the last SetLayout are ignored, so a store removed from the settings
             // gets no dot back.
@@ -266,7 +266,7 @@ namespace VideoConnect.App.Views
                 return;
             }
 
-            _reachability[storeId] = r;
+            _reachability[storeId] = reachability;
 
             int index = IndexOfStore(storeId);
             if (index >= 0)
@@ -323,10 +323,10 @@ namespace VideoConnect.App.Views
 
                     // Also swallowed when the row under the pointer is a header, whatever the
                     // first press hit.
-                    StoreListRow double_clicked = RowAt(
+                    StoreListRow doubleClicked = RowAt(
                         IndexFromPoint(PointFromLParam(m.LParam)));
-                    if (double_clicked != null
-                        && double_clicked.Kind == StoreListRowKind.Group)
+                    if (doubleClicked != null
+                        && doubleClicked.Kind == StoreListRowKind.Group)
                     {
                         return;
                     }
