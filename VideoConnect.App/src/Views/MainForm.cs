@@ -21,7 +21,6 @@ using VideoConnect.App.Views.Archive;
 using VideoConnect.App.Views.Export;
 using VideoConnect.Core.Archive;
 using System.Runtime.InteropServices;
-using ExportFiles = VideoConnect.Core.Export.ExportFiles;
 using Timer = System.Windows.Forms.Timer;
 
 namespace VideoConnect.App.Views
@@ -42,7 +41,7 @@ namespace VideoConnect.App.Views
         private static readonly Font CollapseFont = new Font("Segoe UI", 10f);
         private static readonly Color HeaderBackColor = Color.FromArgb(32, 32, 32);
         private readonly IClock _clock = new SystemClock();
-        private readonly VideoConnect.App.Views.Archive.ArchiveView _archive;
+        private readonly ArchiveView _archive;
         private readonly Button _liveButton;
         private readonly Button _archiveButton;
         private bool _archiveMode;
@@ -241,15 +240,15 @@ namespace VideoConnect.App.Views
             _grid.CollapseRequested += CollapseCamera;
             _grid.ArchiveRequested += OpenCameraArchive;
 
-            _archive = new VideoConnect.App.Views.Archive.ArchiveView(devices, secrets, stateStore, _clock, log)
+            _archive = new ArchiveView(devices, secrets, stateStore, _clock, log)
             {
                 Dock = DockStyle.Fill,
                 Visible = false
             };
             _archive.ExportRequested += OnExportRequested;
 
-            _exports = new VideoConnect.Core.Export.ExportQueue(
-                devices, secrets, new VideoConnect.Core.Export.ExportFiles(),
+            _exports = new ExportQueue(
+                devices, secrets, new ExportFiles(),
                 new SystemDelay(), _clock, log);
             _exports.StateChanged += OnExportStateChanged;
             _exportBar = CreateExportBar();
@@ -1171,7 +1170,7 @@ namespace VideoConnect.App.Views
             _sink.PlayingShown -= OnFirstPlayingShown;
 
             // Enumerating process modules is slow, so it runs off the UI thread.
-            Task.Run((Action)LogProgramFolderModules);
+            Task.Run(LogProgramFolderModules);
         }
 
         private void LogProgramFolderModules()
@@ -1380,7 +1379,7 @@ namespace VideoConnect.App.Views
             try
             {
                 // The folder check touches the disk, so it runs off the UI thread.
-                string defaultFolder = await Task.Run((Func<string>)ResolveExportFolder);
+                string defaultFolder = await Task.Run(ResolveExportFolder);
                 if (_closing) return;
 
                 // The archive may have closed or moved during the await, so the dialog gets the
@@ -1680,7 +1679,7 @@ namespace VideoConnect.App.Views
             _periodRequestActive = true;
             try
             {
-                string defaultFolder = await Task.Run((Func<string>)ResolveExportFolder);
+                string defaultFolder = await Task.Run(ResolveExportFolder);
                 if (_closing) return;
 
                 // Read after the await, because the open store or its cameras may have changed
