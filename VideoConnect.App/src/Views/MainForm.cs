@@ -212,7 +212,7 @@ namespace VideoConnect.App.Views
                 Text = "⊞ К сетке",
                 Font = CollapseFont,
                 ForeColor = Color.White,
-                BackColor = Color.FromArgb(63, 63, 70),
+                BackColor = ModeButtonBackColor,
                 FlatStyle = FlatStyle.Flat,
                 TabStop = false,
                 Visible = false
@@ -1838,7 +1838,7 @@ namespace VideoConnect.App.Views
 
                 // The message box is owned by the details window when it is open, so it appears
                 // above it.
-                IWin32Window owner = _periodForm != null && !_periodForm.IsDisposed ? (IWin32Window)_periodForm : this;
+                IWin32Window owner = _periodForm != null && !_periodForm.IsDisposed ? _periodForm : this;
                 MessageBox.Show(owner, "Папки магазина ещё нет: " + folder,
                     Caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
