@@ -26,7 +26,7 @@ using Timer = System.Windows.Forms.Timer;
 namespace VideoConnect.App.Views
 {
     /// <summary>
-    /// Main production window: stores on the left, camera grid on the right.
+    /// Main window: stores on the left, camera grid on the right.
     /// </summary>
     public class MainForm : Form
     {
