@@ -15,7 +15,7 @@ namespace VideoConnect.App.Dialogs
             if (password == null) return null;
 
             //Хэширование может занять время - на это время показывается курсор ожидания
-            Cursor waiting = owner.Cursor;
+            Cursor savedCursor = owner.Cursor;
             owner.Cursor = Cursors.WaitCursor;
             try
             {
@@ -24,7 +24,7 @@ namespace VideoConnect.App.Dialogs
             finally
             {
                 // Restored in finally, so a failing Create does not leave the wait cursor showing.
-                owner.Cursor = waiting;
+                owner.Cursor = savedCursor;
             }
         }
 
