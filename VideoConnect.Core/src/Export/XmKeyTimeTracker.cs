@@ -12,7 +12,7 @@ namespace VideoConnect.Core.Export
         private static readonly TimeSpan Margin = TimeSpan.FromMinutes(1);
         private readonly DateTime _earliest;
         private readonly DateTime _latest;
-        private readonly byte[] _buffer = new byte[16 + 65535];
+        private readonly byte[] _buffer = new byte[XmStreamReader.KeyHeaderLength + 65535];
         private int _carry;
 
         public XmKeyTimeTracker(DateTime from, DateTime to)
@@ -40,7 +40,7 @@ namespace VideoConnect.Core.Export
 
         private void Scan(int length)
         {
-            int limit = length - 16;
+            int limit = length - XmStreamReader.KeyHeaderLength;
             for (int at = 0; at <= limit; at++)
             {
                 // Cheap one-byte test before the full header read.

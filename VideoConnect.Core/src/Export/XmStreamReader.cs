@@ -6,18 +6,18 @@ namespace VideoConnect.Core.Export
 {
     /// <summary>
     /// Разбор потока данных записи XM: поиск границ кадров по всему файлу,
-    /// разбор их заголовков и отбор кадров вешнего интервала.
+    /// разбор их заголовков и отбор кадров заданного интервала.
     ///
     /// Из потока исключены все записанные под сигнатурой данные — звук,
-    /// служебные блоки и невоспроизводимые тела кадров: в итого остаются одни
+    /// служебные блоки и невоспроизводимые тела кадров: в итоге остаются одни
     /// ключевые и дельта-кадры, готовые встать дорожкой видео.
     /// </summary>
     public static class XmStreamReader
     {
-        /// <summary>ID кодека X.264 (H.264) в поле кадра заголовка.</summary>
+        /// <summary>ID кодека H.264 в поле кадра заголовка.</summary>
         public const int CodecH264 = 0x2;
 
-        /// <summary>ID кодека X.265 (H.265/HEVC) в поле кадра заголовка.</summary>
+        /// <summary>ID кодека H.265 (HEVC) в поле кадра заголовка.</summary>
         public const int CodecH265 = 0x3;
 
         /// <summary>Размер окна чтения — 64 КБ; хватает на любую границу кадра с ее заголовком.</summary>
@@ -223,18 +223,18 @@ namespace VideoConnect.Core.Export
             // в целых секундах и разброс частоты. Неправдоподобные интервалы записываются
             // пустыми, чтобы их соседи не считались одной непрерывной серией.
             var intervals = new List<RateInterval>();
-            int flatFrom = -1;
+            int previousKey = -1;
             for (int i = 0; i < frames.Count; i++)
             {
                 if (frames[i].Kind != XmFrameKind.Key) continue;
 
-                if (flatFrom >= 0)
+                if (previousKey >= 0)
                 {
                     // Frames counts the key and every delta up to the next key. Number is the
                     // position in intervals, rejected entries included, so a rejected interval
                     // leaves a gap in the numbering.
-                    var interval = new RateInterval { Number = intervals.Count, Frames = i - flatFrom };
-                    interval.Seconds = (frames[i].Time - frames[flatFrom].Time).Ticks / TimeSpan.TicksPerSecond;
+                    var interval = new RateInterval { Number = intervals.Count, Frames = i - previousKey };
+                    interval.Seconds = (frames[i].Time - frames[previousKey].Time).Ticks / TimeSpan.TicksPerSecond;
                     // Timestamps are whole seconds, so the true gap between two keys lies strictly
                     // between Seconds-1 and Seconds+1, which gives a rate range. For example, 50
                     // frames over 2 s gives a range from 50/3 ≈ 16.7 to 50/1 = 50 fps. At one
@@ -251,7 +251,7 @@ namespace VideoConnect.Core.Export
                         intervals.Add(null);
                 }
 
-                flatFrom = i;
+                previousKey = i;
             }
 
             // Интервалы с одинаковым числом кадров и одинаковой длительностью
@@ -292,9 +292,9 @@ namespace VideoConnect.Core.Export
             // непрерывная серия интервалов добавляет секунду погрешности.
             long totalFrames = 0;
             long seconds = 0;
-            int periods = 0;
+            int runs = 0;
             // Starting at -2 makes the first accepted interval always open a run.
-            int gaps = -2;
+            int lastNumber = -2;
             foreach (RateInterval interval in intervals)
             {
                 if (interval == null || !interval.Contains(rate)) continue;
@@ -303,8 +303,8 @@ namespace VideoConnect.Core.Export
                 // Inside a run of consecutive intervals the shared key timestamps cancel, so each
                 // run carries only one second of error at its ends. For example, one run of 75
                 // frames over 3 s gives 75/4 = 18.75 up to 75/2 = 37.5 fps.
-                if (interval.Number != gaps + 1) periods++;
-                gaps = interval.Number;
+                if (interval.Number != lastNumber + 1) runs++;
+                lastNumber = interval.Number;
             }
             // No interval agrees with the rate, or all of them span zero seconds. Returning here
             // also avoids dividing by zero below.
@@ -312,9 +312,9 @@ namespace VideoConnect.Core.Export
 
             // Частота из заголовка остается, если укладывается в погрешность;
             // иначе берется измеренная, если она правдоподобна.
-            double mean = (double)totalFrames / (seconds + periods);
-            double underway = seconds > periods ? (double)totalFrames / (seconds - periods) : Double.PositiveInfinity;
-            if (headerFps >= mean && headerFps <= underway)
+            double rangeLow = (double)totalFrames / (seconds + runs);
+            double rangeHigh = seconds > runs ? (double)totalFrames / (seconds - runs) : Double.PositiveInfinity;
+            if (headerFps >= rangeLow && headerFps <= rangeHigh)
                 return headerFps;
 
             // The measured rate is used only within the plausible band of a quarter to twice the
@@ -371,7 +371,7 @@ namespace VideoConnect.Core.Export
             }
         }
 
-        /// <summary>Оставляет кадры дня, попадающие в вешний интервал, начиная с ключевого.</summary>
+        /// <summary>Оставляет кадры дня, попадающие в заданный интервал, начиная с ключевого.</summary>
         private static XmScanResult Trim(
             List<XmFrame> frames, DateTime start, DateTime end,
             double frameRate, int headerFps, int codec, string headHex)
@@ -384,15 +384,15 @@ namespace VideoConnect.Core.Export
             // The range begins at a key, so it can be decoded on its own.
             int startIndex = StartIndex(frames, start);
 
-            int end2 = startIndex;
-            while (end2 < frames.Count && frames[end2].Time <= end) end2++;
+            int endIndex = startIndex;
+            while (endIndex < frames.Count && frames[endIndex].Time <= end) endIndex++;
             // The chosen key already lies after end, so the interval holds no decodable frame.
-            if (end2 == startIndex)
+            if (endIndex == startIndex)
             {
                 return new XmScanResult(new XmFrame[0], XmScanError.NoKeyFrame, null, null, 0, 0, 0, 0, headHex);
             }
 
-            var range = frames.GetRange(startIndex, end2 - startIndex);
+            var range = frames.GetRange(startIndex, endIndex - startIndex);
 
             int keyCount = 0;
             foreach (var frame in range)
@@ -408,7 +408,7 @@ namespace VideoConnect.Core.Export
 
         /// <summary>
         /// Ключевой кадр, с которого начинается интервал: последний ключевой не позднее
-        /// начала вешнего диапазона, а если все они позднее — первый.
+        /// начала заданного диапазона, а если все они позднее — первый.
         /// </summary>
         private static int StartIndex(List<XmFrame> frames, DateTime start)
         {
@@ -734,9 +734,9 @@ namespace VideoConnect.Core.Export
 
                 while (End < count)
                 {
-                    int read2 = Read(End, Buffer.Length - End);
-                    if (read2 <= 0) return false;
-                    End += read2;
+                    int read = Read(End, Buffer.Length - End);
+                    if (read <= 0) return false;
+                    End += read;
                 }
 
                 return true;
@@ -770,10 +770,10 @@ namespace VideoConnect.Core.Export
                 {
                     // Skipping reads rather than seeks, so _left is honoured and non-seekable
                     // streams work.
-                    int read2 = Read(0, (int)Math.Min(count, Buffer.Length));
-                    if (read2 <= 0) return false;
-                    _bufferOffset += read2;
-                    count -= read2;
+                    int read = Read(0, (int)Math.Min(count, Buffer.Length));
+                    if (read <= 0) return false;
+                    _bufferOffset += read;
+                    count -= read;
                 }
 
                 return true;
@@ -785,9 +785,9 @@ namespace VideoConnect.Core.Export
                 if (count > _left) count = (int)_left;
                 if (count == 0) return 0;
 
-                int read2 = _source.Read(Buffer, at, count);
-                if (read2 > 0) _left -= read2;
-                return read2;
+                int read = _source.Read(Buffer, at, count);
+                if (read > 0) _left -= read;
+                return read;
             }
         }
     }
