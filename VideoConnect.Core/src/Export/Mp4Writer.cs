@@ -28,7 +28,7 @@ namespace VideoConnect.Core.Export
         public static Mp4Info Write(Stream source, IReadOnlyList<XmFrame> frames, double frameRate,
             DateTime created, Stream target)
         {
-            return Write(source, frames, frameRate, created, target, Math.Min(uint.MaxValue, long.MaxValue));
+            return Write(source, frames, frameRate, created, target, uint.MaxValue);
         }
 
         /// <summary>
@@ -52,11 +52,11 @@ namespace VideoConnect.Core.Export
             // Ticks per frame at 90 kHz: 25 fps gives 3600 and 29.97 gives 3003. NaN, zero,
             // negative and infinite rates give 0 and are rejected, as is any rate so high that it
             // rounds to 0.
-            var rate = frameRate > 0 && !double.IsInfinity(frameRate) ? Math.Round(TrackTimeScale / frameRate) : 0;
-            if (!(rate >= 1 && rate <= int.MaxValue))
+            var frameTicks = frameRate > 0 && !double.IsInfinity(frameRate) ? Math.Round(TrackTimeScale / frameRate) : 0;
+            if (!(frameTicks >= 1 && frameTicks <= int.MaxValue))
                 throw new InvalidDataException("Неверное число кадров в секунду: " + frameRate);
             // Every sample gets this same duration, so stts needs only one entry.
-            int delta = (int)rate;
+            int delta = (int)frameTicks;
             long limit = Math.Min(offsetLimit, uint.MaxValue);
 
             var reader = new FrameReader(source);
@@ -366,11 +366,11 @@ namespace VideoConnect.Core.Export
             var box = new BoxWriter();
             // A size field of 1 means the real size follows as a 64-bit value. Both forms count
             // the header itself.
-            if (headerSize == 16)
+            if (headerSize == LargeMdatHeaderSize)
             {
                 box.U32(1);
                 box.Ascii("mdat");
-                box.U64((ulong)(dataSize + 16));
+                box.U64((ulong)(dataSize + LargeMdatHeaderSize));
             }
             else
             {
@@ -668,7 +668,7 @@ namespace VideoConnect.Core.Export
             /// <summary>
             /// Access unit delimiter type: 35 for HEVC, 9 for H.264.
             /// </summary>
-            public int AudType { get { return Hevc ? 35 : 9; } }
+            public int AudType { get { return Hevc ? 35 : NalAud; } }
 
             public int NalType(byte first)
             {
