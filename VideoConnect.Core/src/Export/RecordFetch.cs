@@ -180,15 +180,15 @@ namespace VideoConnect.Core.Export
             {
                 await WaitPollAsync().ConfigureAwait(false);
                 CheckSink();
-                int device;
+                int devicePercent;
                 try
                 {
-                    device = await TaskResume.Resume(Download.GetProgressAsync()).ConfigureAwait(false);
+                    devicePercent = await TaskResume.Resume(Download.GetProgressAsync()).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
                     _log.Error(_prefix + "ход скачивания: исключение", ex);
-                    device = -1;
+                    devicePercent = -1;
                 }
                 ThrowIfCancelled();
                 // Read before EndReported is polled. An end signalled earlier, for example through
@@ -197,16 +197,16 @@ namespace VideoConnect.Core.Export
                 bool ended = Download.EndReported;
                 // A negative value, including the one set after an exception above, means the link
                 // is gone unless the end was already signalled or reported.
-                if (device < 0 && !signalled && !ended)
+                if (devicePercent < 0 && !signalled && !ended)
                 {
-                    _log.Info(_prefix + "ход скачивания " + device + ": связь прервалась");
+                    _log.Info(_prefix + "ход скачивания " + devicePercent + ": связь прервалась");
                     throw new DownloadFailure(DownloadFailureKind.ConnectionLost);
                 }
-                if (device >= 100 || ended)
+                if (devicePercent >= 100 || ended)
                 {
                     MarkEndSignalled();
                 }
-                bool finished = device >= 100 || ended || signalled;
+                bool finished = devicePercent >= 100 || ended || signalled;
                 DateTime now = _clock.Now;
                 if (!finished)
                 {
@@ -216,7 +216,7 @@ namespace VideoConnect.Core.Export
                 }
                 // Percent never goes down. It takes the larger of the recorder's figure and the
                 // recorded time covered. The latter stops at 99, so only a real end reports 100.
-                percent = finished ? 100 : Math.Max(percent, Math.Max(device, RecordedPercent(_from, _to, _sink.LastKeyTime)));
+                percent = finished ? 100 : Math.Max(percent, Math.Max(devicePercent, RecordedPercent(_from, _to, _sink.LastKeyTime)));
                 samples.Add(new ProgressSample(now, percent));
                 // Keeps only the last 10 seconds of samples for the remaining-time estimate.
                 samples.RemoveAll(delegate(ProgressSample s) { return s.At < now - RemainingWindow; });
@@ -227,13 +227,13 @@ namespace VideoConnect.Core.Export
                 if (percent / 10 > loggedTens)
                 {
                     loggedTens = percent / 10;
-                    string lag = device == percent ? string.Empty : " (у регистратора " + device + " %)";
+                    string lag = devicePercent == percent ? string.Empty : " (у регистратора " + devicePercent + " %)";
                     _log.Info(_prefix + "скачивание " + percent + " %" + lag + ", " + downloaded + " байт, " + SpeedText(downloaded, now - DownloadStarted));
                 }
                 if (finished)
                 {
-                    string ended2 = device >= 100 ? "ход " + device + " %" : "колбэк конца";
-                    _log.Info(_prefix + "скачивание закончено (" + ended2 + "): " + downloaded + " байт за " + Seconds(now - DownloadStarted) + " с, " + SpeedText(downloaded, now - DownloadStarted));
+                    string endedBy = devicePercent >= 100 ? "ход " + devicePercent + " %" : "колбэк конца";
+                    _log.Info(_prefix + "скачивание закончено (" + endedBy + "): " + downloaded + " байт за " + Seconds(now - DownloadStarted) + " с, " + SpeedText(downloaded, now - DownloadStarted));
                     return;
                 }
             }
@@ -336,10 +336,10 @@ namespace VideoConnect.Core.Export
 
         private void CheckSink()
         {
-            Exception sink = _sink.Error;
-            if (!(sink is null))
+            Exception error = _sink.Error;
+            if (!(error is null))
             {
-                throw new DownloadFailure(DownloadFailureKind.Sink, 0, sink);
+                throw new DownloadFailure(DownloadFailureKind.Sink, 0, error);
             }
         }
 
