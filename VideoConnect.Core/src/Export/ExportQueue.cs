@@ -679,14 +679,14 @@ namespace VideoConnect.Core.Export
         /// <summary>Временный файл идущей выгрузки: уборка его не трогает.</summary>
         private bool IsCurrentTempFile(string path)
         {
-            string base0;
+            string tempBase;
             lock (_sync)
             {
-                base0 = _current?.TempBase;
+                tempBase = _current?.TempBase;
             }
             // The current job's files are matched by full path, ignoring case. Paths that cannot
             // be resolved are compared as given.
-            return base0 != null && (SamePath(path, base0 + ".vcdl.part") || SamePath(path, base0 + ".vcmp4.part"));
+            return tempBase != null && (SamePath(path, tempBase + ExportFiles.DownloadSuffix) || SamePath(path, tempBase + ExportFiles.Mp4Suffix));
         }
 
         private static bool SamePath(string a, string b)
@@ -850,7 +850,7 @@ namespace VideoConnect.Core.Export
 
             // The temp names are derived from the final path, and IsCurrentTempFile relies on the
             // same suffixes.
-            run.RawPath = run.FinalPath + ".vcdl.part";
+            run.RawPath = run.FinalPath + ExportFiles.DownloadSuffix;
             var start = ExportRules.RequestStart(request.Start);
             var end = ExportRules.RequestEnd(request.End);
             run.Sink = new DownloadFileSink(
@@ -879,7 +879,7 @@ namespace VideoConnect.Core.Export
             }
 
             SetStage(job, ExportStage.Building);
-            run.Mp4Path = run.FinalPath + ".vcmp4.part";
+            run.Mp4Path = run.FinalPath + ExportFiles.Mp4Suffix;
             await BuildAsync(job, run).ConfigureAwait(false);
             Commit(job, run);
         }

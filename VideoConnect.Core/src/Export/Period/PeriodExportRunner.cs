@@ -1234,7 +1234,7 @@ namespace VideoConnect.Core.Export.Period
             if (day.Raw == null)
             {
                 // These suffixes must match DeleteLeftovers.
-                day.RawPath = day.FinalPath + ".vcdl.part";
+                day.RawPath = day.FinalPath + ExportFiles.DownloadSuffix;
                 day.Raw = FileStep(run, day, "файл данных " + day.RawPath + " не создан",
                     () => _files.CreateHidden(day.RawPath));
             }
@@ -1407,7 +1407,7 @@ namespace VideoConnect.Core.Export.Period
                 Stopwatch watch = Stopwatch.StartNew();
                 // Mp4Path is set before the file is created, so cleanup deletes a partly written
                 // file.
-                day.Mp4Path = day.FinalPath + ".vcmp4.part";
+                day.Mp4Path = day.FinalPath + ExportFiles.Mp4Suffix;
                 Stream mp4 = FileStep(run, day, "MP4 " + day.Mp4Path + " не создан",
                     () => _files.CreateHidden(day.Mp4Path));
                 DayMuxResult result;
@@ -1517,7 +1517,7 @@ namespace VideoConnect.Core.Export.Period
         {
             // Same suffixes as in DownloadPiecesAsync and BuildAsync; a change there must be made
             // here too.
-            foreach (string path in new[] { finalPath + ".vcdl.part", finalPath + ".vcmp4.part" })
+            foreach (string path in new[] { finalPath + ExportFiles.DownloadSuffix, finalPath + ExportFiles.Mp4Suffix })
             {
                 try
                 {
