@@ -42,7 +42,7 @@ namespace VideoConnect.Core.Export.Period
         /// Used by RemainingLocked until a run has measured its speed; see the example there.
         /// </summary>
         private const double AssumedBytesPerSecond = 512000;
-        private const double MinuteBytes = 143360;
+        private const double RecordBytesPerSecond = 143360;
 
         private readonly IDeviceClientFactory _devices;
         private readonly ISecretProtector _secrets;
@@ -869,9 +869,9 @@ namespace VideoConnect.Core.Export.Period
                 // MarkLost returns false when the current fetch has already had its end signal;
                 // such a disconnect is only logged. Either way the login stays lost and is
                 // replaced on the next LoginAsync.
-                bool before = login.MarkLost();
+                bool lost = login.MarkLost();
                 _log.Info(Prefix(run) + "устройство " + login.Address + " сообщило об обрыве связи"
-                    + (before ? string.Empty : " после сигнала конца скачивания: не мешает"));
+                    + (lost ? string.Empty : " после сигнала конца скачивания: не мешает"));
             };
             login.Client.Disconnected += login.DisconnectedHandler;
         }
@@ -1271,11 +1271,11 @@ namespace VideoConnect.Core.Export.Period
                 done += (window.Item2 - window.Item1).Ticks;
             }
 
-            Stream raw2 = day.Raw;
+            Stream rawFile = day.Raw;
             // Raw is cleared before closing, so CleanupDay does not close it a second time if
             // closing fails.
             day.Raw = null;
-            FileStep(run, day, "файл данных: не закрыть", raw2.Dispose);
+            FileStep(run, day, "файл данных: не закрыть", rawFile.Dispose);
             day.Downloaded = true;
         }
 
@@ -1428,7 +1428,7 @@ namespace VideoConnect.Core.Export.Period
                 {
                     _log.Info(day.Prefix + "сборка: кадров " + mux.Info.Samples.ToString()
                         + ", ключевых " + mux.KeyFrames.ToString()
-                        + ", " + (mux.Codec == 3 ? "H.265" : "H.264")
+                        + ", " + (mux.Codec == XmCodec.H265 ? "H.265" : "H.264")
                         + ", " + ExportQueue.FrameRateText(mux.FrameRate, mux.HeaderFps)
                         + ", с " + mux.First.Value.ToString("HH:mm:ss", CultureInfo.InvariantCulture)
                         + " по " + mux.Last.Value.ToString("HH:mm:ss", CultureInfo.InvariantCulture)
@@ -1583,7 +1583,7 @@ namespace VideoConnect.Core.Export.Period
                 // below. Example: active tasks A1 and A2 of one store, plus B and C: A1, B and C
                 // start. If A1 then waits to retry, a task of a fourth store may start, but A2
                 // waits until A1 ends.
-                int free = 3 - _runs.Count(r => r.HoldsSlot);
+                int free = PeriodExportRules.MaxRunning - _runs.Count(r => r.HoldsSlot);
                 HashSet<Guid> stores = new HashSet<Guid>(_runs.Where(r => r.Working).Select(r => r.Task.StoreId));
                 // _runs is kept in id order (sorted at Start, appended by Add), so older tasks get
                 // free slots first.
@@ -1725,7 +1725,7 @@ namespace VideoConnect.Core.Export.Period
                 seconds -= segment * run.Percent.Value / PercentMax;
             double rate = run.SpeedBytes > 0 && run.SpeedTime > TimeSpan.Zero
                 ? run.SpeedBytes / run.SpeedTime.TotalSeconds : AssumedBytesPerSecond;
-            return TimeSpan.FromSeconds(Math.Max(0, seconds) * MinuteBytes / rate);
+            return TimeSpan.FromSeconds(Math.Max(0, seconds) * RecordBytesPerSecond / rate);
         }
 
         private void PublishLocked(TaskRun run)
@@ -1768,7 +1768,7 @@ namespace VideoConnect.Core.Export.Period
                     if (handler == null) continue;
                     foreach (EventHandler<PeriodTaskSnapshot> subscriber in handler.GetInvocationList())
                     {
-                        try { subscriber((object)this, snapshot); }
+                        try { subscriber(this, snapshot); }
                         catch (Exception ex) { _log.Error("За период: ошибка обработчика изменения задания", ex); }
                     }
                 }
