@@ -37,7 +37,7 @@ namespace VideoConnect.Core.Export.Period
         static readonly TimeSpan HoursLimit = TimeSpan.FromHours(48);
 
         // «до» 23:59 означает конец суток: к нему добавляются 59 секунд.
-        static readonly TimeSpan EndOfDayFrom = new TimeSpan(23, 59, 0);
+        static readonly TimeSpan EndOfDayTo = new TimeSpan(23, 59, 0);
 
         const string NoCamerasText = "Отметьте хотя бы одну камеру";
         const string FirstAfterLastText = "Дата «с» позже даты «по»";
@@ -104,16 +104,16 @@ namespace VideoConnect.Core.Export.Period
             return null;
         }
 
-        public static DateTime WindowStart(DateTime day, TimeSpan @from)
+        public static DateTime WindowStart(DateTime day, TimeSpan from)
         {
-            return day.Date + @from;
+            return day.Date + from;
         }
 
         public static DateTime WindowEnd(DateTime day, TimeSpan to)
         {
             // Only 23:59 is stretched: it becomes 23:59:59 of the same day, while 11:10 stays
             // 11:10:00.
-            return day.Date + to + (to == EndOfDayFrom ? TimeSpan.FromSeconds(59) : TimeSpan.Zero);
+            return day.Date + to + (to == EndOfDayTo ? TimeSpan.FromSeconds(59) : TimeSpan.Zero);
         }
 
         // ==== Порядок записи в задаче ====
@@ -133,7 +133,7 @@ namespace VideoConnect.Core.Export.Period
         }
 
         /// <summary>
-        /// Куски окна по границам часов. Кусок, в котором по известному порядку записи нет ни одной
+        /// Куски окна по границам часов. Кусок, в котором по известной карте записей нет ни одной
         /// записанной минуты, не берётся.
         /// </summary>
         public static IReadOnlyList<(DateTime Start, DateTime End)> Pieces(DateTime windowStart, DateTime windowEnd, RecordKind[] minutes)
@@ -165,7 +165,7 @@ namespace VideoConnect.Core.Export.Period
 
         /// <summary>
         /// Момент, до которого регистратор должен был дать запись: конец куска, ограниченный концом
-        /// последней записанной минуты внутри куска. Без известного порядка записи — конец куска.
+        /// последней записанной минуты внутри куска. Без известной карты записей — конец куска.
         /// </summary>
         public static DateTime ExpectedPieceEnd(DateTime start, DateTime end, RecordKind[] minutes)
         {
