@@ -143,7 +143,7 @@ namespace VideoConnect.Core.Export
             var header = BuildMdatHeader(data, headerSize);
             target.Write(header, 0, header.Length);
 
-            // Второй проход с проверкой — подмена страницы между проходами даст явную ошибку.
+            // Второй проход с проверкой — подмена данных между проходами даст явную ошибку.
             for (int i = 0; i < frames.Count; i++)
             {
                 length = reader.Read(frames[i]);
