@@ -346,10 +346,10 @@ namespace VideoConnect.App.Views.Archive
             }
 
             // The grid has four tiles, so only 1 to 4 cameras can be shown.
-            if (cameras.Count < 1 || cameras.Count > 4)
+            if (cameras.Count < 1 || cameras.Count > ArchiveSelection.MaxCameras)
             {
                 throw new ArgumentException(
-                    "В архиве смотрят от 1 до " + 4 + " камер, передано " + cameras.Count + ".", nameof(cameras));
+                    "В архиве смотрят от 1 до " + ArchiveSelection.MaxCameras + " камер, передано " + cameras.Count + ".", nameof(cameras));
             }
 
             // Without a window handle, OnPlayerStateChanged drops every state change because it
@@ -906,7 +906,7 @@ namespace VideoConnect.App.Views.Archive
             }
 
             // At most four cameras are used. A null or empty selection is ignored above.
-            var chosen = selection.Take(4).ToArray();
+            var chosen = selection.Take(ArchiveSelection.MaxCameras).ToArray();
 
             Task change;
             try

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using VideoConnect.Core.Archive;
 using VideoConnect.Core.Model;
 
 namespace VideoConnect.App.Views.Archive
@@ -78,7 +79,7 @@ namespace VideoConnect.App.Views.Archive
             {
                 // Order follows visible, not selected. Selected cameras missing from visible are
                 // ignored. If six match, the first four in visible order are kept.
-                if (_initial.Count < 4 && Contains(selected, camera))
+                if (_initial.Count < ArchiveSelection.MaxCameras && Contains(selected, camera))
                 {
                     _initial.Add(camera);
                 }
@@ -120,7 +121,7 @@ namespace VideoConnect.App.Views.Archive
             //на момент ItemCheck еще старый
             if (e.NewValue == CheckState.Checked
                 && e.CurrentValue != CheckState.Checked
-                && checkedNow >= 4)
+                && checkedNow >= ArchiveSelection.MaxCameras)
             {
                 // Setting NewValue back to CurrentValue cancels the click.
                 e.NewValue = e.CurrentValue;
@@ -145,7 +146,7 @@ namespace VideoConnect.App.Views.Archive
             if (dropDown == null) return;
 
             Point point = dropDown.PointToClient(Cursor.Position);
-            _toolTip.Show("Не больше " + 4 + " камер", dropDown,
+            _toolTip.Show("Не больше " + ArchiveSelection.MaxCameras + " камер", dropDown,
                           new Point(point.X + MaxVisibleRows, point.Y + 18), LimitTipDurationMs);
         }
 

@@ -362,7 +362,7 @@ namespace VideoConnect.App.Views.Export
             var days = (lastDay - firstDay).Days + 1;
             // The estimate is shown only for 1 to 31 days, at least one camera and a daily window
             // where "from" is before "to". Otherwise it shows a dash and no warnings.
-            if (count <= 0 || days < 1 || days > 31 || from >= to)
+            if (count <= 0 || days < 1 || days > PeriodExportRules.MaxDays || from >= to)
             {
                 _estimate.Text = Dash;
                 _warnings.Text = string.Empty;
