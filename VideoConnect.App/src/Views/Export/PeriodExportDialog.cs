@@ -136,18 +136,18 @@ namespace VideoConnect.App.Views.Export
             }
 
             AddCaption("Дни:", top + 3, LabelLeft, LabelWidth);
-            AddCaption("с", top + 3, ControlLeft, 18);
-            _firstDay = NewDatePicker(top, ControlLeft + 20, firstDay);
-            AddCaption("по", top + 3, ControlLeft + 130, 24);
-            _lastDay = NewDatePicker(top, ControlLeft + 156, lastDay);
+            AddCaption("с", top + 3, ControlLeft + FromLabelOffset, 18);
+            _firstDay = NewDatePicker(top, ControlLeft + FromBoxOffset, firstDay);
+            AddCaption("по", top + 3, ControlLeft + ToLabelOffset, 24);
+            _lastDay = NewDatePicker(top, ControlLeft + ToBoxOffset, lastDay);
             AddHint("включительно", top + 3, DateHintOffset);
             top += RowHeight;
 
             AddCaption("Время:", top + 3, LabelLeft, LabelWidth);
-            AddCaption("с", top + 3, ControlLeft, 18);
-            _from = NewTimePicker(top, ControlLeft + 20, from);
-            AddCaption("до", top + 3, ControlLeft + 130, 24);
-            _to = NewTimePicker(top, ControlLeft + 156, to);
+            AddCaption("с", top + 3, ControlLeft + FromLabelOffset, 18);
+            _from = NewTimePicker(top, ControlLeft + FromBoxOffset, from);
+            AddCaption("до", top + 3, ControlLeft + ToLabelOffset, 24);
+            _to = NewTimePicker(top, ControlLeft + ToBoxOffset, to);
             AddHint("«до 23:59» — до конца суток", top + 3, TimeHintOffset);
             top += RowHeight;
 
@@ -297,7 +297,7 @@ namespace VideoConnect.App.Views.Export
             var picker = new DateTimePicker
             {
                 Location = new Point(left, top),
-                Size = new Size(100, 23),
+                Size = new Size(DateBoxWidth, PickerHeight),
                 Format = DateTimePickerFormat.Custom,
                 CustomFormat = DateFormat,
                 Value = day
@@ -311,7 +311,7 @@ namespace VideoConnect.App.Views.Export
             var picker = new DateTimePicker
             {
                 Location = new Point(left, top),
-                Size = new Size(70, 23),
+                Size = new Size(TimeBoxWidth, PickerHeight),
                 Format = DateTimePickerFormat.Custom,
                 CustomFormat = TimeFormat,
                 ShowUpDown = true,
