@@ -592,7 +592,7 @@ namespace VideoConnect.App.Views.Archive
 
             // The extra 24 px leaves room around the text. The width is then clamped to 160…560:
             // text 300 wide gives 324, text 100 wide gives 160.
-            var textWidth = TextRenderer.MeasureText(label, _camerasButton.Font).Width + TimelineRowHeight;
+            var textWidth = TextRenderer.MeasureText(label, _camerasButton.Font).Width + 24;
             _camerasButton.Width = Math.Max(CamerasButtonMinWidth, Math.Min(CamerasButtonMaxWidth, textWidth));
 
             _timeline.Height = TimelineHeight(cameras.Count);

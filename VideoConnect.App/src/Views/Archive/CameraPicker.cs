@@ -147,7 +147,7 @@ namespace VideoConnect.App.Views.Archive
 
             Point point = dropDown.PointToClient(Cursor.Position);
             _toolTip.Show("Не больше " + ArchiveSelection.MaxCameras + " камер", dropDown,
-                          new Point(point.X + MaxVisibleRows, point.Y + 18), LimitTipDurationMs);
+                          new Point(point.X + 12, point.Y + 18), LimitTipDurationMs);
         }
 
         private void OnPanelClosed(ToolStripDropDownCloseReason reason)

@@ -118,7 +118,7 @@ namespace VideoConnect.App.Views.Export
             {
                 Text = "Изменить…",
                 Location = new Point(ControlLeft + ControlWidth - 90, RowTop(7) - 1),
-                Size = new Size(TimeBoxWidth, 25),
+                Size = new Size(90, 25),
                 UseMnemonic = false
             };
             choose.Click += OnChooseFolderClick;
@@ -127,8 +127,8 @@ namespace VideoConnect.App.Views.Export
             _ok = new Button
             {
                 Text = "Выгрузить",
-                Location = new Point(ClientSize.Width - LabelLeft - TimeBoxWidth - 8 - ControlLeft, ButtonsTop),
-                Size = new Size(ControlLeft, ButtonHeight),
+                Location = new Point(ClientSize.Width - LabelLeft - 90 - 8 - 100, ButtonsTop),
+                Size = new Size(100, ButtonHeight),
                 UseMnemonic = false,
             };
             // OK has no DialogResult, so the form closes only when OnOkClick sets one after its
@@ -138,8 +138,8 @@ namespace VideoConnect.App.Views.Export
             {
                 Text = "Отмена",
                 DialogResult = DialogResult.Cancel,
-                Location = new Point(ClientSize.Width - LabelLeft - TimeBoxWidth, ButtonsTop),
-                Size = new Size(TimeBoxWidth, ButtonHeight)
+                Location = new Point(ClientSize.Width - LabelLeft - 90, ButtonsTop),
+                Size = new Size(90, ButtonHeight)
             };
             Controls.Add(_ok);
             Controls.Add(cancel);
