@@ -132,7 +132,7 @@ namespace VideoConnect.App.Views.Archive
             _toolTip = new ToolTip();
             _visible = Array.Empty<VisibleCamera>();
             _cameras = Array.Empty<VisibleCamera>();
-            _names = System.Array.Empty<string>();
+            _names = Array.Empty<string>();
             _chromeVisible = true;
             _expandedIndex = -1;
 
@@ -237,12 +237,12 @@ namespace VideoConnect.App.Views.Archive
             _timeBox.Leave += (sender, e) => EndTimeEdit(restoreFocus: false);
             timeGroup.Controls.Add(_timeBox);
 
-            var exportGroupBar = CreateGroup(bar);
+            var exportGroup = CreateGroup(bar);
             _exportButton = FitText(CreateButton(
                 "Выгрузить…", 100, BarFont, "Сохранить фрагмент записи в файл",
                 (sender, e) => ExportRequested?.Invoke(this, EventArgs.Empty)));
             _exportButton.Enabled = false;
-            exportGroupBar.Controls.Add(_exportButton);
+            exportGroup.Controls.Add(_exportButton);
 
             _timeline = new TimelineControl { Dock = DockStyle.Bottom, Height = TimelineHeight(1) };
             _timeline.MomentClicked += SeekTo;

@@ -11,7 +11,7 @@ namespace VideoConnect.App.Views.Archive
 
         //Окно закрывается до того, как успевает сработать привязанный к нему Click: щелчок
         //по той же кнопке открыл бы панель заново в том же нажатии
-        private int _closedByClickAt;
+        private int _closedAt;
         /// <summary>
         /// True only when the last close came from a click outside the panel.
         /// </summary>
@@ -78,7 +78,7 @@ namespace VideoConnect.App.Views.Archive
         {
             _closedByClick = e.CloseReason == ToolStripDropDownCloseReason.AppClicked;
             // Stamped on every close. Only _closedByClick decides whether the stamp is used.
-            _closedByClickAt = Environment.TickCount;
+            _closedAt = Environment.TickCount;
 
             Closed?.Invoke(e.CloseReason);
         }
@@ -87,7 +87,7 @@ namespace VideoConnect.App.Views.Archive
         private bool ClosedByAnchorClick(Control anchor)
         {
             if (!_closedByClick
-                || Environment.TickCount - _closedByClickAt > AnchorClickWindowMs)
+                || Environment.TickCount - _closedAt > AnchorClickWindowMs)
             {
                 return false;
             }

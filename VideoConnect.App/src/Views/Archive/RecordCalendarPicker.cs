@@ -103,12 +103,12 @@ namespace VideoConnect.App.Views.Archive
 
         private void OnViewChanged(object sender, EventArgs e)
         {
-            DateTime? year = DisplayedMonth();
-            if (year == null) return;
+            DateTime? shown = DisplayedMonth();
+            if (shown == null) return;
             // Several events for the same month lead to a single request.
-            if (year.Value.Year == _requestedYear && year.Value.Month == _requestedMonth) return;
+            if (shown.Value.Year == _requestedYear && shown.Value.Month == _requestedMonth) return;
 
-            RequestDays(year.Value.Year, year.Value.Month);
+            RequestDays(shown.Value.Year, shown.Value.Month);
         }
 
         //Левая граница видимого диапазона - показанный месяц

@@ -200,11 +200,11 @@ namespace VideoConnect.App.Views.Export
             TimeSpan startTime;
             TimeSpan endTime;
             // Both boxes are parsed before the check so each one gets its own colour.
-            var valid = TimeInput.TryParse(_start.Text, out startTime);
+            var validStart = TimeInput.TryParse(_start.Text, out startTime);
             var validEnd = TimeInput.TryParse(_end.Text, out endTime);
-            _start.BackColor = valid ? SystemColors.Window : InvalidInputColor;
+            _start.BackColor = validStart ? SystemColors.Window : InvalidInputColor;
             _end.BackColor = validEnd ? SystemColors.Window : InvalidInputColor;
-            if (!valid || !validEnd)
+            if (!validStart || !validEnd)
             {
                 SetLength("Время вида 14:30:00", true);
                 ShowNoInterval();

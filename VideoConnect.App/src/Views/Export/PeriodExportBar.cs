@@ -76,15 +76,15 @@ namespace VideoConnect.App.Views.Export
             if (tasks == null) throw new ArgumentNullException("tasks");
             // When no task is chosen for the bar, it hides. The text covers the whole list, while
             // the colour follows only the chosen task's status.
-            var bar = PeriodExportRules.BarTask(tasks);
-            if (bar == null)
+            var barTask = PeriodExportRules.BarTask(tasks);
+            if (barTask == null)
             {
                 Visible = false;
                 return;
             }
             var text = PeriodExportRules.BarText(tasks);
             _text.Text = text;
-            _text.ForeColor = bar.Status == PeriodTaskStatus.Stopped ? ErrorTextColor : TextColor;
+            _text.ForeColor = barTask.Status == PeriodTaskStatus.Stopped ? ErrorTextColor : TextColor;
             _toolTip.SetToolTip(_text, text);
             Visible = true;
         }
