@@ -89,7 +89,7 @@ namespace VideoConnect.App.Views.Archive
         readonly Timer _stepTimer;
         readonly ToolTip _toolTip;
 
-        StoreConfig? _store;
+        StoreConfig _store;
         int _openNumber;
         int _pickerOpenNumber;
 
@@ -107,7 +107,7 @@ namespace VideoConnect.App.Views.Archive
         DateTime? _pendingTarget;
 
         bool _editing;
-        Control? _focusBeforeEdit;
+        Control _focusBeforeEdit;
 
         public ArchiveView(
             IDeviceClientFactory devices, ISecretProtector secrets, StateStore state, IClock clock, ILog log)
@@ -295,10 +295,10 @@ namespace VideoConnect.App.Views.Archive
             get { return _expandedIndex >= 0; }
         }
 
-        public event EventHandler? ExportRequested;
+        public event EventHandler ExportRequested;
 
         /// <summary>Снимок архива для выгрузки; <c>null</c>, если архив не открыт.</summary>
-        public ExportContext? GetExportContext()
+        public ExportContext GetExportContext()
         {
             // There is nothing to export when no archive is open or no camera is shown.
             if (_store is null || _cameras.Count == 0)
@@ -490,7 +490,7 @@ namespace VideoConnect.App.Views.Archive
             base.Dispose(disposing);
         }
 
-        NonFocusButton CreateButton(string text, int width, Font font, string? toolTip, EventHandler click)
+        NonFocusButton CreateButton(string text, int width, Font font, string toolTip, EventHandler click)
         {
             var button = new NonFocusButton
             {
@@ -823,7 +823,7 @@ namespace VideoConnect.App.Views.Archive
             UpdateTimeText(state.Position ?? state.Target);
         }
 
-        void OnStepTimerTick(object? sender, EventArgs e)
+        void OnStepTimerTick(object sender, EventArgs e)
         {
             // The timer is stopped first so it fires once per burst; the pending target is cleared
             // before seeking, and SeekTo clears it again.
@@ -1009,7 +1009,7 @@ namespace VideoConnect.App.Views.Archive
             _timeLabel.Visible = true;
         }
 
-        void RestoreFocus(Control? previous)
+        void RestoreFocus(Control previous)
         {
             // The earlier control is used only if it still exists, is not the time box, and takes
             // focus. Otherwise the form takes focus.
@@ -1029,9 +1029,9 @@ namespace VideoConnect.App.Views.Archive
             form.Focus();
         }
 
-        Control? FocusedControl()
+        Control FocusedControl()
         {
-            Control? control = FindForm();
+            Control control = FindForm();
 
             // This walks nested containers' ActiveControl down to the innermost control that has
             // focus.

@@ -33,7 +33,7 @@ internal sealed class PeriodExportsForm : Form
         /// list is rebuilt; equal entries always share an Id, so hashing by Id alone stays
         /// consistent.
         /// </summary>
-        public override bool Equals(object? obj) => obj is TaskEntry other && other.Id == Id && other.Text == Text;
+        public override bool Equals(object obj) => obj is TaskEntry other && other.Id == Id && other.Text == Text;
 
         // хеш по Id согласован с Equals
         public override int GetHashCode() => Id;
@@ -138,7 +138,7 @@ internal sealed class PeriodExportsForm : Form
     }
 
     // команда по выбранному заданию
-    public event Action<PeriodCommand, PeriodTaskSnapshot>? CommandClicked;
+    public event Action<PeriodCommand, PeriodTaskSnapshot> CommandClicked;
 
     public void ShowTasks(IReadOnlyList<PeriodTaskSnapshot> tasks)
     {
@@ -214,7 +214,7 @@ internal sealed class PeriodExportsForm : Form
         }
     }
 
-    private void OnSelectedTaskChanged(object? sender, EventArgs e)
+    private void OnSelectedTaskChanged(object sender, EventArgs e)
     {
         if (_updating)
         {
@@ -230,7 +230,7 @@ internal sealed class PeriodExportsForm : Form
     /// <summary>
     /// Null when nothing is selected or the selected task is no longer in the last snapshot.
     /// </summary>
-    private PeriodTaskSnapshot? Selected()
+    private PeriodTaskSnapshot Selected()
         => _tasks.FirstOrDefault(t => t.Id == _selectedId);
 
     // таблица: строки — дни, столбцы — камеры
@@ -263,7 +263,7 @@ internal sealed class PeriodExportsForm : Form
         };
 
     // ключ собранной таблицы — задание, состав камер, первый день и число элементов
-    private string? _tableKey;
+    private string _tableKey;
 
     private IReadOnlyList<PeriodTaskSnapshot> _tasks = [];
     private readonly Dictionary<DateTime, int> _rowOfDay = [];
@@ -415,7 +415,7 @@ internal sealed class PeriodExportsForm : Form
         _openFolder.Visible = task is { StoreFolder: not null };
     }
 
-    private void OnPauseClicked(object? sender, EventArgs e)
+    private void OnPauseClicked(object sender, EventArgs e)
     {
         var task = Selected();
         if (task != null)
@@ -426,7 +426,7 @@ internal sealed class PeriodExportsForm : Form
     }
 
     // по умолчанию «Нет»: отмена задания — деструктивное действие
-    private void OnCancelClicked(object? sender, EventArgs e)
+    private void OnCancelClicked(object sender, EventArgs e)
     {
         if (Selected() == null)
         {
