@@ -28,7 +28,7 @@ namespace VideoConnect.App.Dialogs
 
         /// <summary>Сообщение о лимите камер в магазине: одинаковое для операции и для переключения галочки.</summary>
         private static readonly string CameraLimitMessage =
-            "В магазине можно включить не больше " + 36 + " камер";
+            "В магазине можно включить не больше " + CameraMerge.MaxEnabledCameras + " камер";
 
         private readonly ISecretProtector _secrets;
         private readonly IDeviceClientFactory _devices;
@@ -679,7 +679,7 @@ namespace VideoConnect.App.Dialogs
             bool limited = CameraMerge.ApplyProbe(store, device, found, checkedChannels);
 
             _log.Info("Поиск камер " + location + ": каналов " + outcome.Channels.Count + ", отмечено " + checkedChannels.Count
-                + (limited ? ", часть отметок отклонена из-за лимита " + 36 : string.Empty));
+                + (limited ? ", часть отметок отклонена из-за лимита " + CameraMerge.MaxEnabledCameras : string.Empty));
 
             RefreshCameras(SelectedCamera);
             if (limited) ShowInfo(CameraLimitMessage, "Поиск камер", MessageBoxIcon.Warning);

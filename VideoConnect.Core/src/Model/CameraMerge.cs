@@ -8,8 +8,8 @@ namespace VideoConnect.Core.Model
     /// </summary>
     public static class CameraMerge
     {
-        /// <summary>The most cameras one store may show; the settings name the same 36.</summary>
-        private const int MaxEnabledCameras = 36;
+        /// <summary>The most cameras one store may show.</summary>
+        public const int MaxEnabledCameras = 36;
 
         /// <summary>
         /// Adds a camera for every channel 0..found-1 of the device the store does not have yet
